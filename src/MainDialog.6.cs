@@ -11,7 +11,6 @@ using WhereAreMyAircraft.Database;
 using WhereAreMyAircraft.Logbook;
 using System.Drawing;
 using System.Drawing.Imaging;
-using WhereAreMyAircraft.Airport;
 using Newtonsoft.Json;
 
 namespace WhereAreMyAircraft

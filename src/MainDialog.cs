@@ -439,11 +439,25 @@ namespace WhereAreMyAircraft {
             ALTITUDE_STRUCT,
             WEIGHTBALANCE_STRUCT,
             REPOSITION_USER_AC,
-            JUMP_STRUCT
-
+            JUMP_STRUCT,
+            AI_POSITIONSTRUCT,
+            OBJECT_DATA_STRUCT,
+            SLUNG_DATA_STRUCT,
+            SET_POSITIONSTRUCT,
+            ENG_COMBUSTION,
+            CONTROL_SURFACES,
+            ATC_ID,
+            AIRLINE,
+            TIMEDATA,
+            EXITSTRUCT,
+            INIT_OBJECT,
+            OBJECT_ALT_DATA,
+            PAYLOAD_NAME_DATA,
+            PAYLOAD_WEIGHT_DATA,
+            OBJECT_WAYPOINTS
         };
 
-        enum DATA_REQUESTS
+        public enum DATA_REQUESTS
         {
             /// <summary>
             /// Used as SimConnect request ids. Replies are matched by the same values.
@@ -460,7 +474,40 @@ namespace WhereAreMyAircraft {
             OFF_SIM_FLIGHTSAVE,
             WEIGHTBALANCE_REQUEST,
             STARTUP_REQUEST,
-            JUMP_DATA
+            JUMP_DATA,
+            NO_REQUEST,
+            GENERIC_REMOVE,
+            SEND_FPLAN,
+            SYSTEM_STATE,
+            AIRCRAFT_STATE,
+            REQUEST_FLIGHT_PLAN,
+            FLIGHTPLAN_ACTIVE,
+            GET_AI_POSITION_DATA,
+            GET_USER_AC_DATA,
+            GET_SAVE_FINISHED,
+            GET_SAVE_FOR_LOAD_FINISHED,
+            USER_DATA_LOOP,
+            INITIALIZE_LOOP,
+            GET_PAYLOAD_NAMES,
+            GET_PAYLOAD_WEIGHTS,
+            REQUEST_TIME,
+            REQUEST_EXIT_OPEN,
+            REQUEST_EXIT_CLOSE,
+            GE_ONE_SECOND_LOOP,
+            REQUEST_NEXT_PAGE,
+            GET_SLUNG_DATA,
+            PREPARE_JUMP_TIMER,
+            JUMP_TIMER_LOOP,
+            GET_MOVE_FINISHED,
+            GET_OBJECT_DATA,
+            REQUEST_OBJECT_POSITION,
+            ADJUST_MODEL_ALT,
+            INITIALZIE_OBJECT,
+            REQUEST_AI_CREATE,
+            // Create requests take base + offset: aircraft 1000..1999, objects 2000..3999. No
+            // other request id may fall inside these ranges, so the bases stay last.
+            REQUEST_AI_BASE = 1000,
+            REQUEST_OBJECT_BASE = 2000
         };
 
         enum EVENTS
@@ -477,6 +524,7 @@ namespace WhereAreMyAircraft {
             ALTIMETER_MINUSTEN,
             HEADING_PLUS,
             HEADING_MINUS,
+            OBJECT_REMOVED,
             GEAR_UP,
             FLAPS,
             SIM_RATE_INCR,
@@ -545,7 +593,82 @@ namespace WhereAreMyAircraft {
             FLIGHTNUMBER_3,
             SCREENSHOT_SAVED,
             MEN_KEY,
-            NEXT_WAYPOINT
+            NEXT_WAYPOINT,
+            PAUSE,
+            FLIGHTPLAN_ENABLED,
+            FLIGHTPLAN_DISABLED,
+            AIRCRAFT_LOADED,
+            FLIGHT_LOADED,
+            FLIGHT_SAVED,
+            SIM_START,
+            SIM_STOP,
+            SIM,
+            VIEW,
+            MINUS,
+            PLUS,
+            SIM_RATE,
+            SCREENSHOT,
+            GEAR_DOWN,
+            FLAPS_UP,
+            FREEZE_LATITUDE_LONGITUDE_TOGGLE,
+            FREEZE_ALTITUDE_TOGGLE,
+            FREEZE_ATTITUDE_TOGGLE,
+            AXIS_SLEW_ALT_SET,
+            MIXTURE_SET,
+            ELEVATOR_SET,
+            ZULU_YEAR_SET,
+            ZULU_DAY_SET,
+            ZULU_HOURS_SET,
+            ZULU_MINUTES_SET,
+            TRIGGER_SAVE,
+            TRIGGER_FLYNOW,
+            TRIGGER_DEFAULT,
+            TOGGLE_AIRCRAFT_EXIT,
+            ENGINE_STOP,
+            SLING_PICKUP_RELEASE,
+            PAUSE_ON,
+            DISPLAY_FLIGHTPLAN,
+            SITUATION_RESET,
+            MESSAGE
+        };
+
+        /// <summary>
+        /// The system events that arrive through the filename handler, with the ids of the
+        /// EVENTS they were subscribed as.
+        /// </summary>
+        enum EVENT
+        {
+            SIMSTART = EVENTS.SIM_START,
+            FLIGHTLOAD = EVENTS.FLIGHT_LOADED,
+            FLIGHTSAVE = EVENTS.FLIGHT_SAVED,
+            FLIGHTPLANACTIVATED = EVENTS.FLIGHTPLAN_ENABLED,
+            FLIGHTPLANDEACTIVATED = EVENTS.FLIGHTPLAN_DISABLED
+        };
+
+        /// <summary>
+        /// Client events bound to key combinations. They share the event id space with EVENTS,
+        /// so they start well above it.
+        /// </summary>
+        enum INPUT_EVENTS
+        {
+            NOOP = 500,
+            SHOW_FAV_MENU,
+            TOGGLE_MOVEMENT_MODE,
+            UNFREEZE_USER,
+            CAMERA_MOVE_FORWARD,
+            CAMERA_MOVE_BACKWARD,
+            CAMERA_MOVE_LEFT,
+            CAMERA_MOVE_RIGHT,
+            CAMERA_PAN_LEFT,
+            CAMERA_PAN_RIGHT
+        };
+
+        /// <summary>
+        /// Used both as input group and as notification group, apart from NOTIFICATION_GROUPS.
+        /// </summary>
+        enum INPUT_GROUPS
+        {
+            INPUT_GROUP_0 = 20
         };
 
         enum NOTIFICATION_GROUPS
@@ -572,7 +695,9 @@ namespace WhereAreMyAircraft {
             FLIGHT_ENDED,
             FLIGHT_SAVED,
             FLIGHT_PATH,    // does not crash, because flights may be deleted when saved
-            ERROR_LOADING
+            ERROR_LOADING,
+            FINAL_SAVE,
+            SAVE_TO_LOAD
 
         };
 
@@ -600,28 +725,66 @@ namespace WhereAreMyAircraft {
         /// The current positionstructure, including flight number and CO2 emmissions at traveled distance
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct acPositionStruct
+        internal struct acPositionStruct
         {
             /// <summary>
             /// SimConnect fills a struct field by field in the order the variables were added to
             /// its definition, so the field order and types here must match that order.
             /// </summary>
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string title;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 4)]
+            public string nextWP;
+            public long isUserSim;
             public double latitude;    // degree
             public double longitude;
             public double altitude;
-            public double pitch;       // degree/100
+            public double altAboveGround;
+            public double pitch;       // radians
             public double bank;
             public double heading;
-            public double ac_speed;      // ft per second
-            public double indicatedAirspeed;   // knots
-            public double GPSGroundMagneticTrack; // degrees
-            public double GPSGroundSpeed;  // meters per second
-            public double simRate;
-            public long zuluDay;
-            public long zuluMonth;
-            public long zuluYear;
-            public double zuluTime;  // seconds from midnight in zulu
-
+            public double wingspan;
+            public double staticCgToGround;
+            public double staticPitch;
+            public double estimatedCruiseSpeed;
+            public long parkingBrake;
+            public long onGround;
+            public long payloadStationCount;
+            public long slingObjectOne;
+            public long slingObjectTwo;
+            public long slingObjectThree;
+            public long slingObjectFour;
+            public double crossTrackDist;
+            public int time;  // seconds from midnight in zulu
+            public double velocityWorldY;
+            public double velocityBodyX;
+            public double longinalSpeed;      // ft per second
+            public double fuelTotalWeight;
+            public double acTotalWeight;
+            public double acEmptyWeight;
+            public double windVelocity;
+            public double windDirection;
+            public double temperature;
+            public long precipState;
+            public long precipRate;
+            public double visibility;
+            public double barometer;
+            public double elevatorPosition;
+            public long throttle_1;
+            public long throttle_2;
+            public long throttle_3;
+            public long throttle_4;
+            public long mixture_1;
+            public long mixture_2;
+            public long mixture_3;
+            public long mixture_4;
+            public long combustion_1;
+            public long combustion_2;
+            public long combustion_3;
+            public long combustion_4;
+            public long numberOfEngines;
+            public long engineType;
+            public long simulationRate;
         };
 
         /// <summary>
@@ -630,13 +793,16 @@ namespace WhereAreMyAircraft {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct timeStruct
         {
-            public long zuluDay;
-            public long zuluMonth;
-            public long zuluYear;
             /// <summary>
             /// Seconds since midnight, e.g. 13:30 is 13.5 × 3600 = 48600.
             /// </summary>
-            public double zuluTime;
+            public int time;
+            public int dayOfYear;
+            public int year;
+            public int offset;
+            public int localTime;
+            public int localDayOfYear;
+            public int localYear;
         };
 
         /// <summary>
@@ -645,16 +811,31 @@ namespace WhereAreMyAircraft {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct aiPositionStruct
         {
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string trafficState;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string title;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            public string atcAirline;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            public string atcModel;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            public string atcId;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            public string atcType;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            public string flightNumber;
+            public long isUserSim;
             public double latitude;
             public double longitude;
             public double altitude;
+            public double heading;
             public double pitch;
             public double bank;
-            public double heading;
-            public double velocityBodyZ;
-            public long zuluDay;
-            public long zuluMonth;
-            public long simOnGround;
+            public double staticCgToGnd;
+            public double wingspan;
+            public long numberOfEngines;
+            public long engineType;
         };
 
 
@@ -704,6 +885,14 @@ namespace WhereAreMyAircraft {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct setCombustionStruct
         {
+            public long throttle_1;
+            public long throttle_2;
+            public long throttle_3;
+            public long throttle_4;
+            public long mixture_1;
+            public long mixture_2;
+            public long mixture_3;
+            public long mixture_4;
             public long combustion_1;
             public long combustion_2;
             public long combustion_3;
@@ -713,7 +902,7 @@ namespace WhereAreMyAircraft {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct setElevatorStruct
         {
-            public double ElevatorControl;
+            public double elevatorPosition;
         };
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -732,35 +921,34 @@ namespace WhereAreMyAircraft {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct variablePayloadWeightDataStruct
         {
-            //Passengers
-            public double payload_station_0;
             /// <summary>
-            /// 24 doubles for stations 0–23, in the order they were registered for the payload
-            /// definition.
+            /// One tagged record per payload station, in the order the stations were added to
+            /// the payload definition; id is the datum id given there.
             /// </summary>
-            public double payload_station_1;
-            public double payload_station_2;
-            public double payload_station_3;
-            public double payload_station_4;
-            public double payload_station_5;
-            public double payload_station_6;
-            public double payload_station_7;
-            public double payload_station_8;
-            public double payload_station_9;
-            public double payload_station_10;
-            public double payload_station_11;
-            public double payload_station_12;
-            public double payload_station_13;
-            public double payload_station_14;
-            public double payload_station_15;
-            public double payload_station_16;
-            public double payload_station_17;
-            public double payload_station_18;
-            public double payload_station_19;
-            public double payload_station_20;
-            public double payload_station_21;
-            public double payload_station_22;
-            public double payload_station_23;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 24)]
+            public payloadWeightRecord[] vars;
+        };
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct payloadWeightRecord
+        {
+            public uint id;
+            public double weight;
+        };
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct variablePayloadNameDataStruct
+        {
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 24)]
+            public payloadNameRecord[] vars;
+        };
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct payloadNameRecord
+        {
+            public uint id;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string name;
         };
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct variableWeightDataStruct
@@ -878,6 +1066,47 @@ namespace WhereAreMyAircraft {
         {
             public double altitude;
             public double altitudeRadio;
+        };
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct setPositionStruct
+        {
+            public double latitude;
+            public double longitude;
+            public double altitude;
+            public double pitch;
+            public double bank;
+            public double heading;
+            public double speed;
+        };
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct objectDataStruct
+        {
+            public double staticCgToGround;
+        };
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct slungDataStruct
+        {
+            public long isAttachedToSling;
+        };
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct exitStruct
+        {
+            public double exitOpen_0;
+            public double exitOpen_1;
+            public double exitOpen_2;
+            public double exitOpen_3;
+        };
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct initObjectStruct
+        {
+            public long combustion;
+            public long flapsHandleIndex;
+            public long gearHandlePosition;
         };
 
         #endregion helper_Structures

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+
+namespace WhereAreMyAircraft.Database
+{
+    /// <summary>
+    /// Airports, runways and gates scanned from the simulator's scenery. Gates are cached per
+    /// airport, so callers that mark one occupied see the mark on later calls.
+    /// </summary>
+    public class GateInfoDbHandler : SQLiteDbHandler
+    {
+        private Dictionary<string, List<GateInformation>> gateCache = new Dictionary<string, List<GateInformation>>();
+
+        public GateInfoDbHandler(SQLiteConnection dbConnection) : base(dbConnection)
+        {
+            ExectueNonQuery("CREATE TABLE IF NOT EXISTS airports (icao TEXT PRIMARY KEY, latitude REAL, longitude REAL)");
+            ExectueNonQuery("CREATE TABLE IF NOT EXISTS runways (icao TEXT, rwid TEXT, latitude REAL, longitude REAL, altitude REAL, heading REAL, length REAL, width REAL)");
+            ExectueNonQuery("CREATE TABLE IF NOT EXISTS gates (guid TEXT PRIMARY KEY, airport TEXT, name TEXT, latitude REAL, longitude REAL, heading REAL)");
+        }
+
+        private SQLiteCommand Command(string sql, params object[] values)
+        {
+            SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
+            for (int i = 0; i < values.Length; i++)
+            {
+                command.Parameters.Add(new SQLiteParameter("@p" + i, values[i]));
+            }
+            return command;
+        }
+
+        public void AddAirport(AirportInformation ap)
+        {
+            Command("INSERT OR REPLACE INTO airports (icao, latitude, longitude) VALUES (@p0, @p1, @p2)",
+                ap.icao, ap.latitude, ap.longitude).ExecuteNonQuery();
+        }
+
+        public void AddRunway(RunwayInformation r)
+        {
+            Command("INSERT INTO runways (icao, rwid, latitude, longitude, altitude, heading, length, width) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
+                r.icao, r.rwid, r.latitude, r.longitude, r.altitude, r.heading, r.length, r.width).ExecuteNonQuery();
+        }
+
+        public void AddGate(GateInformation g)
+        {
+            Command("INSERT OR REPLACE INTO gates (guid, airport, name, latitude, longitude, heading) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                g.guid, g.airport, g.name, g.latitude, g.longitude, g.heading).ExecuteNonQuery();
+            if (g.airport != null) gateCache.Remove(g.airport);
+        }
+
+        /// <summary>
+        /// Drops the runways and gates of one airport before it is scanned again.
+        /// </summary>
+        public void ClearAirportData(string icao)
+        {
+            Command("DELETE FROM runways WHERE icao = @p0", icao).ExecuteNonQuery();
+            Command("DELETE FROM gates WHERE airport = @p0", icao).ExecuteNonQuery();
+            if (icao != null) gateCache.Remove(icao);
+        }
+
+        public void ClearGateDatabase()
+        {
+            ExectueNonQuery("DELETE FROM gates");
+            ExectueNonQuery("DELETE FROM runways");
+            ExectueNonQuery("DELETE FROM airports");
+            gateCache.Clear();
+        }
+
+        /// <summary>
+        /// The nearest airport within maxDistanceNm nautical miles, or null. Only the latitude
+        /// band that can hold such an airport is read.
+        /// </summary>
+        public AirportInformation GetClosestAirport(GeoLocation loc, double maxDistanceNm)
+        {
+            AirportInformation closest = null;
+            double closestDist = maxDistanceNm * Definitions.NmInFeet;
+            double band = maxDistanceNm / 60.0;
+            using (SQLiteDataReader reader = Command("SELECT icao, latitude, longitude FROM airports WHERE latitude BETWEEN @p0 AND @p1",
+                loc.Latitude - band, loc.Latitude + band).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    AirportInformation ap = new AirportInformation();
+                    ap.icao = Convert.ToString(reader["icao"]);
+                    ap.latitude = Convert.ToDouble(reader["latitude"]);
+                    ap.longitude = Convert.ToDouble(reader["longitude"]);
+                    double dist = GeoCalc.distanceFeet(loc, new GeoLocation(ap.latitude, ap.longitude));
+                    if (dist <= closestDist)
+                    {
+                        closest = ap;
+                        closestDist = dist;
+                    }
+                }
+            }
+            return closest;
+        }
+
+        public List<GateInformation> GetGatesForAirport(string icao)
+        {
+            if (icao == null) return null;
+            List<GateInformation> gates;
+            if (gateCache.TryGetValue(icao, out gates)) return gates;
+
+            gates = new List<GateInformation>();
+            using (SQLiteDataReader reader = Command("SELECT guid, airport, name, latitude, longitude, heading FROM gates WHERE airport = @p0", icao).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    GateInformation g = new GateInformation();
+                    g.guid = Convert.ToString(reader["guid"]);
+                    g.airport = Convert.ToString(reader["airport"]);
+                    g.name = Convert.ToString(reader["name"]);
+                    g.latitude = Convert.ToDouble(reader["latitude"]);
+                    g.longitude = Convert.ToDouble(reader["longitude"]);
+                    g.heading = Convert.ToDouble(reader["heading"]);
+                    gates.Add(g);
+                }
+            }
+            gateCache[icao] = gates;
+            return gates;
+        }
+    }
+}

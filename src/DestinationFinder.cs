@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+
+namespace WhereAreMyAircraft
+{
+    public class DestinationFinder : Form
+    {
+        public DestinationFinder(GeoLocation userPosition)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace WhereAreMyAircraft
+{
+    public class InventoryEditor : Form
+    {
+        
+    }
+}

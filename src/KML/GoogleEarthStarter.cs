@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace WhereAreMyAircraft.KML
+{
+    public class GoogleEarthStarter : Form
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace WhereAreMyAircraft.Logbook
+{
+    public class EditLogBook : Form
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+
+namespace WhereAreMyAircraft
+{
+    public class MigrateAccount : Form
+    {
+        public MigrateAccount(string oldUserPath)
+        {
+        }
+    }
+}
