@@ -16,6 +16,8 @@ namespace WhereAreMyAircraft
         private void closeConnection()
         {
             keypressTimer.Stop();
+            // a move still being repeated would be sent without a connection
+            movementTimer.Stop();
             try
             {
                 if (simconnect != null)

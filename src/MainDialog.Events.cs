@@ -89,6 +89,20 @@ namespace WhereAreMyAircraft
                     HandleAircraftPosition(0, 0, 0, 0, -1 * stepSize);
                     break;
             }
+            // The simulator reports no key release, so each of its move keys is one step, sent
+            // at once; the position loop keeps userPosition fresh for the next one.
+            if (recEvent.uEventID >= (uint)INPUT_EVENTS.CAMERA_MOVE_FORWARD && movementTimer.Enabled)
+            {
+                if (!movementCycleRunning)
+                {
+                    movementCycleRunning = true;
+                    simconnect.RequestDataOnSimObject(DATA_REQUESTS.MOVEMENT_DATA_LOOP, DEFINITIONS.AC_POSITIONSTRUCT, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.VISUAL_FRAME, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
+                }
+                movementCycleTimeout = DateTime.Now;
+                movementTimer_Tick(null, null);
+                movementTimer.Stop();
+                stepSize = 1;
+            }
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace WhereAreMyAircraft.Tests
             return d;
         }
 
-        static System.Collections.Generic.Dictionary<string, StaticObject> Static(MainDialog d) =>
+        internal static System.Collections.Generic.Dictionary<string, StaticObject> Static(MainDialog d) =>
             (System.Collections.Generic.Dictionary<string, StaticObject>)TestEnv.Get(d, "staticObjects");
 
         static InventoryEditor OpenCargo(MainDialog d)
