@@ -41,10 +41,12 @@ namespace WhereAreMyAircraft.Helpers
                 else return false;
 
                 Keys key = (Keys)((long)m.WParam & 0xFFFF);
-                long lParam = (long)m.LParam;
-                // Bit 24 marks the right Ctrl; scan code 0x36 is the right Shift.
-                if (key == Keys.ControlKey) key = ((lParam >> 24) & 1) == 1 ? Keys.RControlKey : Keys.LControlKey;
-                if (key == Keys.ShiftKey) key = ((lParam >> 16) & 0xFF) == 0x36 ? Keys.RShiftKey : Keys.LShiftKey;
+                long lParam = (long)m.LParam, scan = (lParam >> 16) & 0xFF;
+                // Windows: the right Ctrl is scan code 0x1D with bit 24, the right Shift 0x36. Mono
+                // on X11 passes the X key code (right Ctrl 0x69, right Shift 0x3E) and sets bit 24
+                // for either Ctrl.
+                if (key == Keys.ControlKey) key = scan == 0x69 || scan == 0x1D && ((lParam >> 24) & 1) == 1 ? Keys.RControlKey : Keys.LControlKey;
+                if (key == Keys.ShiftKey) key = scan == 0x36 || scan == 0x3E ? Keys.RShiftKey : Keys.LShiftKey;
                 OnKeyAction?.Invoke(new KeyArgs(type, (uint)key));
                 return false;
             }

@@ -38,8 +38,9 @@ namespace WhereAreMyAircraft.Tests
 
         static void Keys3(MainDialog d, Keys key, bool down)
         {
-            Key(d, Keys.ControlKey, down);
-            Key(d, Keys.ShiftKey, down, 0x2A << 16);
+            // as Mono on X11 sends them: X key codes, bit 24 set for either Ctrl
+            Key(d, Keys.ControlKey, down, 0x25 << 16 | 1 << 24);
+            Key(d, Keys.ShiftKey, down, 0x32 << 16);
             Key(d, key, down);
         }
 
@@ -49,7 +50,6 @@ namespace WhereAreMyAircraft.Tests
         public void HeldKeysMoveTheOwnAircraft()
         {
             MainDialog d = Connect();
-            SimObject start = StandIn.Object(1);
             Keys3(d, Keys.Up, true);
             TestEnv.Pump(() => false, 500);
             Keys3(d, Keys.Up, false);
@@ -75,7 +75,7 @@ namespace WhereAreMyAircraft.Tests
             Assert.Equal(stopped, StandIn.Object(1).Latitude);
 
             Key(d, Keys.Prior, true);
-            Assert.True(TestEnv.Pump(() => StandIn.Object(1).Altitude > start.Altitude, 1000));
+            Assert.True(TestEnv.Pump(() => StandIn.Object(1).Altitude > 1417, 1000));
             Keys3(d, Keys.Prior, false);
         }
 
@@ -136,14 +136,10 @@ namespace WhereAreMyAircraft.Tests
             ((Timer)TestEnv.Get(d, "keypressTimer")).Stop();
             TestEnv.Click(d, "pbMoveOwnAc_Click");
             d.movementTimer.Interval = 60000;
-            Func<(double, double, double)> target = () =>
-            {
-                object t = TestEnv.Get(d, "targetPosition");
-                return ((double)TestEnv.Get(t, "latitude"), (double)TestEnv.Get(t, "longitude"), (double)TestEnv.Get(t, "altitude"));
-            };
+            Func<string, double> target = f => (double)TestEnv.Get(TestEnv.Get(d, "targetPosition"), f);
             GeoLocation user = (GeoLocation)TestEnv.Get(d, "userPosition");
             Action tick = () => TestEnv.Click(d, "KeypressTimer_Tick");
-            Func<double> feet = () => GeoCalc.distanceFeet(user, new GeoLocation(target().Item1, target().Item2));
+            Func<double> feet = () => GeoCalc.distanceFeet(user, new GeoLocation(target("latitude"), target("longitude")));
 
             // steps double while held, and start at 1 again after a release
             Keys3(d, Keys.Up, true);
@@ -156,14 +152,16 @@ namespace WhereAreMyAircraft.Tests
             Assert.False(d.movementTimer.Enabled);
             Assert.Equal(1, d.stepSize);
 
-            // only the left Ctrl counts (bit 24 of lParam marks the right one)
+            // only the left Ctrl counts: not the right one, on X11 or on Windows
             Key(d, Keys.ControlKey, false);
-            Key(d, Keys.ControlKey, true, 1 << 24);
             Key(d, Keys.Up, true);
-            tick();
-            Assert.False(d.movementInProgress);
-            Key(d, Keys.ControlKey, false, 1 << 24);
-            Key(d, Keys.Up, false);
+            foreach (long right in new long[] { 0x69 << 16 | 1 << 24, 0x1D << 16 | 1 << 24 })
+            {
+                Key(d, Keys.ControlKey, true, right);
+                tick();
+                Assert.False(d.movementInProgress);
+                Key(d, Keys.ControlKey, false, right);
+            }
 
             // opposite keys cancel; Page Up and Home together lower
             Key(d, Keys.ControlKey, true);
@@ -171,7 +169,7 @@ namespace WhereAreMyAircraft.Tests
             tick();
             Assert.True(d.movementInProgress);
             Assert.Equal(0, feet(), 6);
-            Assert.Equal(user.Altitude - 1, target().Item3);
+            Assert.Equal(user.Altitude - 1, target("altitude"));
         }
     }
 }
