@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Linq;
 
 namespace WhereAreMyAircraft.Database
 {
@@ -67,13 +68,12 @@ namespace WhereAreMyAircraft.Database
         }
 
         /// <summary>
-        /// The nearest airport within maxDistanceNm nautical miles, or null. Only the latitude
+        /// The airports within maxDistanceNm nautical miles, nearest first. Only the latitude
         /// band that can hold such an airport is read.
         /// </summary>
-        public AirportInformation GetClosestAirport(GeoLocation loc, double maxDistanceNm)
+        public List<AirportInformation> GetAirports(GeoLocation loc, double maxDistanceNm)
         {
-            AirportInformation closest = null;
-            double closestDist = maxDistanceNm * Definitions.NmInFeet;
+            List<KeyValuePair<double, AirportInformation>> found = new List<KeyValuePair<double, AirportInformation>>();
             double band = maxDistanceNm / 60.0;
             using (SQLiteDataReader reader = Command("SELECT icao, latitude, longitude FROM airports WHERE latitude BETWEEN @p0 AND @p1",
                 loc.Latitude - band, loc.Latitude + band).ExecuteReader())
@@ -85,14 +85,18 @@ namespace WhereAreMyAircraft.Database
                     ap.latitude = Convert.ToDouble(reader["latitude"]);
                     ap.longitude = Convert.ToDouble(reader["longitude"]);
                     double dist = GeoCalc.distanceFeet(loc, new GeoLocation(ap.latitude, ap.longitude));
-                    if (dist <= closestDist)
-                    {
-                        closest = ap;
-                        closestDist = dist;
-                    }
+                    if (dist <= maxDistanceNm * Definitions.NmInFeet) found.Add(new KeyValuePair<double, AirportInformation>(dist, ap));
                 }
             }
-            return closest;
+            return found.OrderBy(p => p.Key).Select(p => p.Value).ToList();
+        }
+
+        /// <summary>
+        /// The nearest airport within maxDistanceNm nautical miles, or null.
+        /// </summary>
+        public AirportInformation GetClosestAirport(GeoLocation loc, double maxDistanceNm)
+        {
+            return GetAirports(loc, maxDistanceNm).FirstOrDefault();
         }
 
         public List<GateInformation> GetGatesForAirport(string icao)
