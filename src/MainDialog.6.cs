@@ -441,8 +441,8 @@ namespace WhereAreMyAircraft
 
         public void ForceLogbookSave()
         {
-            // only an entry with a departure can be saved
-            if (currentLogEntry == null || currentLogEntry.departure == null)
+            // only an unfinished entry with a departure is saved; a landed one is stored already
+            if (currentLogEntry == null || currentLogEntry.departure == null || currentLogEntry.arrival != null)
             {
                 return;
             }

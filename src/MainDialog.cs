@@ -1593,7 +1593,6 @@ namespace WhereAreMyAircraft {
 
             profile.WriteXML();
             profile.WritePositionDatabase(true);
-            profile.CloseDatabase();
             // Clearing the singleton makes the next Instance access build a fresh dialog instead
             // of returning this disposed one.
             instance = null;
@@ -1601,6 +1600,8 @@ namespace WhereAreMyAircraft {
             // QuitDialog again.
             this.ShutMeDown = true;
             this.Close();
+            // Closed after Close, whose handler still stores an unfinished flight.
+            profile.CloseDatabase();
         }
 
         #endregion Form_Notification_Handlers
