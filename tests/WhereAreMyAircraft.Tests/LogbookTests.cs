@@ -102,19 +102,26 @@ namespace WhereAreMyAircraft.Tests
         }
 
         [Fact]
-        public void ScreenshotInFlightIsSavedAsJpegAndAttached()
+        public void ScreenshotIsSavedAsJpegAndAttachedToTheFlight()
         {
             Connect();
-            TakeOff();
-            Run("screenshot");
-            string capture = Directory.GetFiles(Path.Combine(dir, "captures")).Single();
-            Assert.True(TestEnv.Pump(() => Definitions.Instance.logBook.GetScreenShots(Current.guid).Count == 1));
-            ScreenShot shot = Definitions.Instance.logBook.GetScreenShots(Current.guid)[0];
-            Assert.Equal(Path.Combine(dir, Path.GetFileNameWithoutExtension(capture) + ".jpg"), shot.jpgPath);
-            Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(shot.jpgPath).Take(2));
-            Assert.Equal(3000, shot.altitude);
-            // The capture itself is deleted on the next tick.
-            Assert.True(TestEnv.Pump(() => !File.Exists(capture)));
+            // Captures written in the next minute or hour than queued are found too, one a tick;
+            // those taken before the take-off belong to the flight as well.
+            string captures = Directory.CreateDirectory(Path.Combine(dir, "captures")).FullName;
+            string[] late = { "2024-6-20-10-8-30", "2024-6-20-11-0-5" };
+            foreach (string name in late)
+                using (Bitmap b = new Bitmap(64, 48)) b.Save(Path.Combine(captures, name + ".bmp"), System.Drawing.Imaging.ImageFormat.Bmp);
+            System.Collections.Generic.List<string> queue = (System.Collections.Generic.List<string>)TestEnv.Get(d, "screenShotTimestamps");
+            queue.Add("2024-6-20-10-7-*.*");
+            queue.Add("2024-6-20-10-59-*.*");
+            Run("set SIM ON GROUND = 0;screenshot");
+            Assert.True(TestEnv.Pump(() => Current?.departure != null && Definitions.Instance.logBook.GetScreenShots(Current.guid).Count == 3));
+            string[] jpgs = Definitions.Instance.logBook.GetScreenShots(Current.guid).Select(x => x.jpgPath).ToArray();
+            Assert.Equal(late.Select(x => Path.Combine(dir, x + ".jpg")), jpgs.Where(x => x.Contains("2024-6-20")).OrderBy(x => x));
+            Assert.StartsWith(Path.Combine(dir, DateTime.Now.ToString("yyyy-M-d-")), jpgs.Single(x => !x.Contains("2024-6-20")));
+            Assert.All(jpgs, x => Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(x).Take(2)));
+            // The captures themselves are deleted on a later tick.
+            Assert.True(TestEnv.Pump(() => Directory.GetFiles(captures).Length == 0));
         }
 
         [Theory]
