@@ -119,5 +119,17 @@ namespace WhereAreMyAircraft.Database
             gateCache[icao] = gates;
             return gates;
         }
+
+        /// <summary>
+        /// The scanned airport with this ICAO code, or null.
+        /// </summary>
+        public AirportInformation GetAirport(string icao)
+        {
+            using (SQLiteDataReader reader = Command("SELECT latitude, longitude FROM airports WHERE icao = @p0", icao).ExecuteReader())
+            {
+                if (!reader.Read()) return null;
+                return new AirportInformation { icao = icao, latitude = Convert.ToDouble(reader["latitude"]), longitude = Convert.ToDouble(reader["longitude"]) };
+            }
+        }
     }
 }
