@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using WhereAreMyAircraft.Database;
 
@@ -15,14 +16,16 @@ namespace WhereAreMyAircraft
 
         public MigrateAccount(string oldUserPath)
         {
-            oldPath = oldUserPath;
+            // Only whole folder names match: /home/old never rewrites /home/older.
+            oldPath = oldUserPath + Path.DirectorySeparatorChar;
+            newPath += Path.DirectorySeparatorChar;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
             Text = "Account changed";
             ClientSize = new Size(420, 110);
             Label label = new Label();
-            label.Text = "Saved files point at " + oldPath + ".\nMove these paths to " + newPath + "?";
+            label.Text = "Saved files point at " + oldUserPath + ".\nMove these paths to " + newPath + "?";
             label.SetBounds(12, 12, 396, 50);
             Button ok = new Button();
             ok.Name = "buttonOk";
