@@ -18,7 +18,6 @@ namespace WhereAreMyAircraft
         {
             // Only whole folder names match: /home/old never rewrites /home/older.
             oldPath = oldUserPath + Path.DirectorySeparatorChar;
-            newPath += Path.DirectorySeparatorChar;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
@@ -26,6 +25,7 @@ namespace WhereAreMyAircraft
             ClientSize = new Size(420, 110);
             Label label = new Label();
             label.Text = "Saved files point at " + oldUserPath + ".\nMove these paths to " + newPath + "?";
+            newPath += Path.DirectorySeparatorChar;
             label.SetBounds(12, 12, 396, 50);
             Button ok = new Button();
             ok.Name = "buttonOk";
