@@ -17,10 +17,13 @@ namespace WhereAreMyAircraft
             {
                 case EVENTS.SIM:
                     SimulationRunning = recEvent.dwData == 1;
-                    // The rate is brought back to 1 by INITIALIZE_LOOP, which then starts
-                    // USER_DATA_LOOP.
+                    // As everywhere the loop restarts: USER_DATA_LOOP stops, INITIALIZE_LOOP brings
+                    // the rate back to 1 and then starts USER_DATA_LOOP again.
                     if (SimulationRunning)
+                    {
+                        simconnect.RequestDataOnSimObject(DATA_REQUESTS.USER_DATA_LOOP, DEFINITIONS.AC_POSITIONSTRUCT, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.NEVER, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
                         simconnect.RequestDataOnSimObject(DATA_REQUESTS.INITIALIZE_LOOP, DEFINITIONS.AC_POSITIONSTRUCT, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.SECOND, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
+                    }
                     break;
                 case EVENTS.VIEW:
                     ViewReady = true;

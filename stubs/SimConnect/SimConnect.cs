@@ -468,7 +468,13 @@ namespace Microsoft.FlightSimulator.SimConnect
             Send("OnRecvEvent " + Label(ev) + " " + Fmt(r), () => OnRecvEvent?.Invoke(this, r));
         }
 
-        internal void SendQuit() => Send("OnRecvQuit", () => OnRecvQuit?.Invoke(this, new SIMCONNECT_RECV()));
+        /// <summary>The simulator quits: OnRecvQuit, then this connection gets nothing more (the program may not dispose it).</summary>
+        internal void SendQuit()
+        {
+            Send("OnRecvQuit", () => OnRecvQuit?.Invoke(this, new SIMCONNECT_RECV()));
+            requests.Clear();
+            world.Detach(this);
+        }
 
         void SendException(uint code, uint sendId)
         {

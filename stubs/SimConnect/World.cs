@@ -243,7 +243,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                     break;
                 case "quit":
                     Quit = true;
-                    foreach (SimConnect c in Connections) c.SendQuit();
+                    foreach (SimConnect c in Connections.ToArray()) c.SendQuit();
                     break;
                 default:
                     throw new FormatException("unknown script command: " + command);
