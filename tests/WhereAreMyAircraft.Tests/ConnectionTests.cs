@@ -59,7 +59,7 @@ namespace WhereAreMyAircraft.Tests
             StandIn.Run("set SIMULATION RATE = 2");
             StandIn.Run("event Sim 1");
             Assert.True(TestEnv.Pump(() => Count("<- RequestDataOnSimObject USER_DATA_LOOP AC_POSITIONSTRUCT 0 SECOND") == 2, 4000));
-            Assert.Equal(1, Count("<- RequestDataOnSimObject USER_DATA_LOOP AC_POSITIONSTRUCT 0 NEVER"));
+            Assert.Equal(2, Count("<- RequestDataOnSimObject USER_DATA_LOOP AC_POSITIONSTRUCT 0 NEVER"));
             Assert.Equal(3, Count("-> OnRecvSimobjectData INITIALIZE_LOOP"));
             Assert.Equal(1, Count("<- TransmitClientEvent 0 MINUS"));
             Assert.Equal(1, StandIn.Object(0).Num("SIMULATION RATE"));
