@@ -43,8 +43,11 @@ namespace WhereAreMyAircraft
         {
             answered = true;
             Close();
-            if (quit) MainDialog.Instance.ShutDown();
-            else MainDialog.Instance.DontShutDown();
+            // The shutdown waits until the main window's close handler that opened this dialog
+            // has returned, so its message loop sees the window close.
+            MainDialog main = MainDialog.Instance;
+            if (quit) main.BeginInvoke(new Action(main.ShutDown));
+            else main.DontShutDown();
         }
     }
 }
