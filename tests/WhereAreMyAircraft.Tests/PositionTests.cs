@@ -151,6 +151,7 @@ namespace WhereAreMyAircraft.Tests
             };
             t.Start();
             TestEnv.Click(d, "buttonDatabase_Click");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
 
             Assert.Equal("B", selected);
             Assert.Equal(new object[] { "", "Piper Cub", "Piper Cub Red" }, models);
