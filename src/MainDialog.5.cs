@@ -1117,12 +1117,13 @@ namespace WhereAreMyAircraft
                             }
                             else if (iObjPos.atGate)
                             {
-                                List<Database.GateInformation> gates = profile.gateinfo.GetGatesForAirport(iObjPos.createOnIcao);
+                                // A free gate is drawn; with none free nothing is created or
+                                // queued this tick, so no request slot stays taken.
+                                List<Database.GateInformation> gates = profile.gateinfo.GetGatesForAirport(iObjPos.createOnIcao)?.FindAll(g => !g.occupied);
+                                if (gates == null || gates.Count == 0) continue;
                                 if (gates != null && gates.Count > 0)
                                 {
                                     Database.GateInformation gate = gates[rnd.Next(gates.Count)];
-                                    // An occupied gate is skipped, and nothing is created this
-                                    // tick. The object is still added to createObjectsFIFO below.
                                     if (!gate.occupied)
                                     {
                                         gate.occupied = true;
@@ -1416,9 +1417,9 @@ namespace WhereAreMyAircraft
                             double bearing = GeoCalc.degreeBearing(userPosition, candidate.location);
                             // The nearest parked aircraft becomes the load target when it is
                             // within the combined half wingspans and within 60 degrees of the
-                            // user's heading. The heading difference is not wrapped.
+                            // user's heading, either side of north.
                             if (candidateDist > 0 && candidateDist < (userPosition.Wingspan + candidate.location.Wingspan)
-                                && Math.Abs((GeoCalc.RadiansToDegrees(userPosition.Heading) - bearing)) < 60)
+                                && Math.Abs(GeoCalc.GetAngleBetween(GeoCalc.RadiansToDegrees(userPosition.Heading), bearing)) < 60)
                             {
                                 if (posToLoad == null)
                                 {
