@@ -255,7 +255,6 @@ namespace WhereAreMyAircraft
             comboBoxPlaneModels.Size = new Size(400, 21);
             comboBoxPlaneModels.SelectedIndexChanged += comboBoxPlaneModels_SelectedIndexChanged;
             comboBoxPlaneModels.DropDown += AdjustWidthComboBox_DropDown;
-            comboBoxPlaneModels.MouseDown += comboBoxPlaneModels_MouseDown;
             // cbCurrentPos
             cbCurrentPos.AutoSize = true;
             cbCurrentPos.Location = new Point(420, 22);
