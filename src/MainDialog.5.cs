@@ -486,7 +486,7 @@ namespace WhereAreMyAircraft
                                     
                                     try
                                     {
-                                        foreach (FileInfo fileInfo in docDir.GetFiles(autosavedFlights[0] + ".*"))
+                                        foreach (FileInfo fileInfo in docDir.GetFiles(System.IO.Path.GetFileName(autosavedFlights[0]) + ".*"))
                                         {
                                             fileInfo.Delete();
                                         }

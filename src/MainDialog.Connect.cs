@@ -895,8 +895,8 @@ namespace WhereAreMyAircraft
                 loadPositionStruct.pitch = 0;
                 loadPositionStruct.bank = 0;
                 h += 180;
-                // Only values above 360 are wrapped, so the heading stays in the range (0, 360].
-                if (h > 360) h -= 360;
+                // Values above 360 are wrapped, so the heading stays in the range (0, 360].
+                while (h > 360) h -= 360;
                 loadPositionStruct.heading = GeoCalc.DegreesToRadians(h);
                 loadPositionStruct.speed = 0;
                 posToLoad = null;

@@ -1544,7 +1544,7 @@ namespace WhereAreMyAircraft {
                 try
                 {
                     FileInfo[] oldFiles = d.GetFiles("WAMA_Autosave_*.flt");
-                    IOrderedEnumerable<FileInfo> sortedFiles = oldFiles.OrderBy(f => f.Name);
+                    oldFiles = oldFiles.OrderBy(f => f.Name).ToArray();
                     // Two files always survive. With two or fewer autosaves the bound is zero or
                     // negative and nothing is deleted.
                     for (int i = 0; i < (oldFiles.Length - 2); i++)

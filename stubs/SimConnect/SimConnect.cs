@@ -280,9 +280,11 @@ namespace Microsoft.FlightSimulator.SimConnect
             world.SystemEvent("FlightLoaded", 0, path);
         }, file);
 
+        /// <summary>A name without extension gets ".flt".</summary>
         public void FlightSave(string file, string title, string description, uint flags) => Do("FlightSave", s =>
         {
             string path = world.Resolve(file);
+            if (System.IO.Path.GetExtension(path).Length == 0) path += ".flt";
             world.SaveFlight(path, title, description);
             world.SystemEvent("FlightSaved", 0, path);
         }, file, title, description, flags);
