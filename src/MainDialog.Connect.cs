@@ -983,7 +983,7 @@ namespace WhereAreMyAircraft
                         loadPositionStruct.pitch = 0;
                         loadPositionStruct.bank = 0;
                         h += 180;
-                        if (h > 360) h -= 360;
+                        while (h > 360) h -= 360;
                         loadPositionStruct.heading = GeoCalc.DegreesToRadians(h);
                         loadPositionStruct.speed = 0;
                         posToLoad = null;
