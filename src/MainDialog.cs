@@ -1544,7 +1544,7 @@ namespace WhereAreMyAircraft {
                 try
                 {
                     FileInfo[] oldFiles = d.GetFiles("WAMA_Autosave_*.flt");
-                    IOrderedEnumerable<FileInfo> sortedFiles = oldFiles.OrderBy(f => f.Name);
+                    oldFiles = oldFiles.OrderBy(f => f.Name).ToArray();
                     // Two files always survive. With two or fewer autosaves the bound is zero or
                     // negative and nothing is deleted.
                     for (int i = 0; i < (oldFiles.Length - 2); i++)
@@ -1593,7 +1593,6 @@ namespace WhereAreMyAircraft {
 
             profile.WriteXML();
             profile.WritePositionDatabase(true);
-            profile.CloseDatabase();
             // Clearing the singleton makes the next Instance access build a fresh dialog instead
             // of returning this disposed one.
             instance = null;
@@ -1601,6 +1600,8 @@ namespace WhereAreMyAircraft {
             // QuitDialog again.
             this.ShutMeDown = true;
             this.Close();
+            // Closed after Close, whose handler still stores an unfinished flight.
+            profile.CloseDatabase();
         }
 
         #endregion Form_Notification_Handlers

@@ -1,202 +1,225 @@
+using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.FlightSimulator.SimConnect;
+using Newtonsoft.Json;
 using WhereAreMyAircraft.Database;
 using Xunit;
 
 namespace WhereAreMyAircraft.Tests
 {
+    /// <summary>
+    /// Parked aircraft, scenery objects and AI traffic near the user (issue 5), against the stand-in.
+    /// The user stands at 47.4564 N 8.55 E, half wingspan 18 ft.
+    /// </summary>
     public class SceneryTests
     {
-        const string Airports = @"
-airport LSZH 47.4582 8.5481 432
-runway 47.4633 8.5350 432 138 3300 60
-runway 47.4573 8.5577 432 273.4 3700 60
-helipad 47.4540 8.5620 432 0 20 20
-helipad 47.4541 8.5621 432 90 20 20
-parking 150 -200 270 12 1 0 1
-parking 260 -120 180 30 10 12 3
-airport LSGG 46.2381 6.1089 430
-runway 46.2381 6.1089 430 93 3900 50
-helipad 46.2330 6.1000 430 90 25 25
-parking -300 150 130 30 10 0 1
-";
-        const string User = @"
-sim Test Sim
-user
-TITLE = Cessna
-PLANE LATITUDE = 47.4564
-PLANE LONGITUDE = 8.5501
-PLANE ALTITUDE = 1417
-SIM ON GROUND = 1
-ESTIMATED CRUISE SPEED = 120
-SIMULATION RATE = 1
-ZULU YEAR = 2024
-ZULU DAY OF YEAR = 172
-ZULU TIME = 36000
-LOCAL YEAR = 2024
-LOCAL DAY OF YEAR = 172
-LOCAL TIME = 43200
-";
+        const double Ft = 1 / 364800.0; // degrees of latitude per foot
 
-        static string Start(string world)
+        static MainDialog Start(string dir, string extra = "", string heading = "0")
         {
             StandIn.Reset();
-            string dir = TestEnv.NewProfile();
-            TestEnv.World(dir, world);
-            return dir;
-        }
-
-        static void Scan()
-        {
-            SceneryScanner s = new SceneryScanner();
-            s.Show();
-            Assert.True(TestEnv.Pump(() => ((Label)TestEnv.Get(s, "lblStatus")).Text == "Scan complete", 8000));
-            s.Close();
-        }
-
-        static List<string> Rows(string sql)
-        {
-            List<string> rows = new List<string>();
-            using (SQLiteConnection c = new SQLiteConnection("Data Source=" + Path.Combine(Definitions.Instance.configPath, "WhereAreMyAircraft.sqlite")))
-            {
-                c.Open();
-                using (SQLiteDataReader r = new SQLiteCommand(sql, c).ExecuteReader())
-                    while (r.Read())
-                        rows.Add(string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => r[i].ToString())));
-            }
-            return rows;
-        }
-
-        [Fact]
-        public void ScanStoresAirportsRunwaysAndGates()
-        {
-            TestEnv.NewProfile();
-            SceneryScanner none = new SceneryScanner();
-            none.Show();
-            Assert.True(TestEnv.Pump(() => ((Label)TestEnv.Get(none, "lblStatus")).Text == "No connection to the simulator", 3000));
-            none.Close();
-
-            Start(User + Airports);
-            Scan();
-
-            Assert.Equal(new[] { "LSGG", "LSZH" }, Rows("SELECT icao FROM airports ORDER BY icao"));
-            Assert.Equal(new[] { "LSGG|9|12795.276", "LSZH|14|10826.772", "LSZH|27|12139.108" },
-                Rows("SELECT icao, rwid, round(length, 3) FROM runways ORDER BY icao, rwid"));
-            Assert.Equal(new[] { "LSGG|GATE 1 ", "LSGG|Helipad 1", "LSZH|GATE 3 GATE_A", "LSZH|Helipad 1", "LSZH|Helipad 2", "LSZH|PARKING 1 " },
-                Rows("SELECT airport, name FROM gates ORDER BY airport, name"));
-        }
-
-        static MainDialog Connect()
-        {
+            TestEnv.World(dir, "sim KittyHawk\nbuild 11\nmodel Piper Cub\nmodel Cessna 152\nmodel Fuel Drum\n" + extra +
+                "\nuser\nTITLE = Cessna 172\nPLANE LATITUDE = 47.4564\nPLANE LONGITUDE = 8.55\nPLANE ALTITUDE = 1417\nPLANE HEADING DEGREES TRUE = " + heading +
+                "\nSIM ON GROUND = 1\nSIMULATION RATE = 1\nWING SPAN = 36\n");
             MainDialog d = MainDialog.Instance;
             d.WindowState = FormWindowState.Minimized;
             TestEnv.Click(d, "buttonLoad_Click");
-            Assert.True(TestEnv.Pump(() => StandIn.Log.Any(l => l.Contains("USER_DATA_LOOP")), 8000));
             return d;
         }
 
-        [Fact]
-        public void FlightBetweenScannedAirportsIsLoggedWithTheirCodes()
+        static AircraftPosition Pos(string title, double lat, string aiModel = null)
         {
-            Start(User + Airports);
-            Scan();
-            Definitions.Instance.MinDuration = 0;
-            Definitions.Instance.WaypointSeconds = 0;
-            MainDialog d = Connect();
+            AircraftPosition p = new AircraftPosition { guid = Guid.NewGuid().ToString(), title = title, aiModel = aiModel, latitude = lat, longitude = 8.55, altitude = 1417, onGround = 1, wingspan = 18 };
+            Definitions.Instance.database.positions.Add(p);
+            return p;
+        }
 
-            StandIn.Run("set SIM ON GROUND = 0");
-            Assert.True(TestEnv.Pump(() => TestEnv.Get(d, "currentLogEntry") != null, 5000));
-            StandIn.Run("set PLANE ALTITUDE = 3000");
-            Assert.True(TestEnv.Pump(() => ((Logbook.LogEntry)TestEnv.Get(d, "currentLogEntry")).maxAltDiff > 10, 5000));
-            StandIn.Run("set PLANE LATITUDE = 46.2390");
-            StandIn.Run("set PLANE LONGITUDE = 6.1100");
-            StandIn.Run("set PLANE ALTITUDE = 1410");
-            StandIn.Run("set SIM ON GROUND = 1");
-            Assert.True(TestEnv.Pump(() => Definitions.Instance.logBook.GetEntries().Count == 1, 5000));
-            Logbook.LogEntry logged = Definitions.Instance.logBook.GetEntries()[0];
-            Assert.Equal("LSZH", logged.departure.location);
-            Assert.Equal("LSGG", logged.arrival.location);
+        static ObjectPosition Obj(Scene s, string title, double lat, bool atGate = false, bool freeze = false)
+        {
+            ObjectPosition o = new ObjectPosition { guid = Guid.NewGuid().ToString(), title = title, latitude = lat, longitude = 8.55, altitude = 1417, atGate = atGate, freeze = freeze };
+            s.scenery.Add(o);
+            return o;
+        }
+
+        static Scene NewScene(string title, bool active, bool randomized = false)
+        {
+            Scene s = new Scene { guid = Guid.NewGuid().ToString(), title = title, active = active, randomized = randomized };
+            Definitions.Instance.database.scenes.Add(s);
+            return s;
+        }
+
+        static List<T> L<T>(MainDialog d, string name) => (List<T>)TestEnv.Get(d, name);
+        static Dictionary<string, StaticObject> Objects(MainDialog d) => (Dictionary<string, StaticObject>)TestEnv.Get(d, "staticObjects");
+        static string Log => string.Join("\n", StandIn.Log);
+        static SimObject Sim(uint id) => StandIn.Object(id);
+
+        [Fact]
+        public void ParkedAircraftAppearWithin10NmAndGoWhenTheUserFliesAway()
+        {
+            string dir = TestEnv.NewProfile();
+            Pos("Piper Cub", 47.46);
+            Pos("My Cub", 47.50, "Cessna 152");
+            Pos("Piper Cub", 48.30);
+            MainDialog d = Start(dir);
+            List<StaticAircraft> parked = L<StaticAircraft>(d, "staticAircraft");
+
+            Assert.True(TestEnv.Pump(() => parked.Count == 2), Log);
+            Assert.Contains("AICreateNonATCAircraft \"Piper Cub\" \"MyAc\" {Latitude=47.46,", Log);
+            Assert.Contains("AICreateNonATCAircraft \"Cessna 152\" \"MyAc\" {Latitude=47.5,", Log);
+            Assert.DoesNotContain("Latitude=48.3", Log);
+            foreach (StaticAircraft a in parked) Assert.Equal(a.location.Latitude, Sim(a.objectId).Latitude);
+
+            StandIn.Run("set PLANE LATITUDE = 47.0");
+            Assert.True(TestEnv.Pump(() => parked.Count == 0 && StandIn.Objects().Count == 1), Log);
         }
 
         [Fact]
-        public void ObjectAtGateIsPlacedOnAScannedGate()
+        public void UnknownModelIsRetriedOnceWithTheDefaultReplacementThenGivenUp()
         {
-            Start(User + "model Cargo Pallet\n" + Airports);
-            Scan();
-            Scene apron = new Scene { guid = "S1", title = "LSZH apron", active = true };
-            apron.scenery.Add(new ObjectPosition { guid = "O1", title = "Cargo Pallet", latitude = 47.457, longitude = 8.551, atGate = true });
-            Definitions.Instance.database.scenes.Add(apron);
-            Connect();
+            string dir = TestEnv.NewProfile();
+            AircraftPosition p = Pos("Unknown Jet", 47.46);
+            MainDialog d = Start(dir);
+            List<string> failed = L<string>(d, "failedObjects");
 
-            Assert.True(TestEnv.Pump(() => StandIn.Objects().Any(o => o.Kind == "object"), 5000));
-            SimObject placed = StandIn.Objects().Single(o => o.Kind == "object");
-            GateInformation gate = Definitions.Instance.gateinfo.GetGatesForAirport("LSZH").Single(g => g.occupied);
-            Assert.Equal(gate.latitude, placed.Latitude, 6);
-            Assert.Equal(gate.longitude, placed.Longitude, 6);
+            Assert.True(TestEnv.Pump(() => failed.Contains(p.guid)), Log);
+            TestEnv.Pump(() => false, 1500);
+            Assert.Equal(1, StandIn.Log.Count(l => l.Contains("AICreateNonATCAircraft \"Unknown Jet\"")));
+            Assert.Equal(1, StandIn.Log.Count(l => l.Contains("AICreateNonATCAircraft \"Generic Airliner\" \"ERR\"")));
+            Assert.Empty(L<StaticAircraft>(d, "createAiFIFO"));
         }
 
         [Fact]
-        public void DestinationsListScannedAirportsAndRefreshFromTheSimulator()
+        public void DoorsOpenWhenTaxiingUpFacingAParkedAircraftAndCloseWhenLeaving()
         {
-            Start(User + Airports);
-            Scan();
-            Definitions.Instance.gateinfo.AddAirport(new AirportInformation { icao = "XXXX", latitude = 47.6, longitude = 8.6 });
-            MainDialog d = Connect();
-            Assert.True(TestEnv.Pump(() => ((GeoLocation)TestEnv.Get(d, "userPosition")).CruiseSpeed > 0, 5000));
+            string dir = TestEnv.NewProfile();
+            Pos("Piper Cub", 47.46);
+            MainDialog d = Start(dir, "", "350"); // facing 10 degrees left of the aircraft, across north
+            List<StaticAircraft> parked = L<StaticAircraft>(d, "staticAircraft");
+            Button enter = (Button)TestEnv.Get(d, "buttonEnter");
+            Assert.True(TestEnv.Pump(() => parked.Count == 1), Log);
+            uint id = parked[0].objectId;
+            Assert.False(enter.Enabled);
 
-            List<string> listed = null, refreshed = null;
-            Timer t = new Timer { Interval = 50 };
-            t.Tick += (s, e) =>
-            {
-                DestinationFinder f = (DestinationFinder)TestEnv.Get(d, "myDestFinderWindow");
-                if (f == null || !f.Visible || !((Button)TestEnv.Get(f, "buttonRefresh")).Enabled) return;
-                List<string> rows = ((ListView)TestEnv.Get(f, "lvAirports")).Items.Cast<ListViewItem>()
-                    .Select(i => string.Join(" ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text))).ToList();
-                if (listed == null)
-                {
-                    listed = rows;
-                    TestEnv.Call(f, "buttonRefresh_Click", null, System.EventArgs.Empty);
-                }
-                else
-                {
-                    refreshed = rows;
-                    t.Stop();
-                    f.Close();
-                }
-            };
-            t.Start();
-            TestEnv.Click(d, "ibDestinations_Click");
+            StandIn.Run("set PLANE LATITUDE = " + (47.46 - 25 * Ft).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            Assert.True(TestEnv.Pump(() => enter.Enabled && Sim(id).Num("EXIT OPEN:0") == 100 && Sim(id).Num("EXIT OPEN:3") == 100), Log);
+            Assert.Same(parked[0], TestEnv.Get(d, "posToLoad"));
 
-            Assert.Equal(new[] { "LSZH 0.1 0:00", "XXXX 8.9 0:04", "LSGG 124.1 1:02" }, listed);
-            Assert.Equal(new[] { "LSZH 0.1 0:00", "LSGG 124.1 1:02" }, refreshed);
+            StandIn.Run("set PLANE LATITUDE = 47.4564");
+            Assert.True(TestEnv.Pump(() => !enter.Enabled && Sim(id).Num("EXIT OPEN:0") == 0), Log);
         }
 
         [Fact]
-        public void ClosestAirportIsWithinTheLimitAndRescanReplacesOneAirport()
+        public void ActiveScenesAppearAndGateObjectsTakeAFreeGate()
         {
-            string dir = Start(User + Airports);
-            Scan();
-            GateInfoDbHandler db = Definitions.Instance.gateinfo;
-            Assert.Equal("LSZH", db.GetClosestAirport(new GeoLocation(47.52, 8.55), 5).icao);   // 3.7 nm
-            Assert.Null(db.GetClosestAirport(new GeoLocation(47.55, 8.55), 5));                 // 5.5 nm
-            Assert.Equal("LSGG", db.GetClosestAirport(new GeoLocation(46.5, 6.5), 200).icao);
+            string dir = TestEnv.NewProfile();
+            Scene apron = NewScene("LSZH apron", true, true);
+            ObjectPosition frozen = Obj(apron, "Fuel Drum", 47.457, freeze: true);
+            Obj(apron, "Piper Cub", 47.458);
+            ObjectPosition atGate = Obj(apron, "Fuel Drum", 47.459, atGate: true);
+            Obj(apron, "Fuel Drum", 48.3);
+            Obj(NewScene("Off", false), "Fuel Drum", 47.457);
+            GateInfoDbHandler gates = Definitions.Instance.gateinfo;
+            gates.AddGate(new GateInformation { guid = "G1", airport = "LSZH", name = "A1", latitude = 47.451, longitude = 8.561, heading = Math.PI });
+            gates.AddGate(new GateInformation { guid = "G2", airport = "LSZH", name = "A2", latitude = 47.452, longitude = 8.562, heading = Math.PI / 2 });
+            gates.GetGatesForAirport("LSZH").Find(g => g.guid == "G1").occupied = true;
+            MainDialog d = Start(dir);
+            Dictionary<string, StaticObject> objects = Objects(d);
 
-            StandIn.Reset();
-            TestEnv.World(dir, User + "airport LSZH 47.4582 8.5481 432\nrunway 47.4633 8.5350 432 138 3300 60\nparking 150 -200 270 12 11 0 7\n");
-            MsfsSceneryHandler h = new MsfsSceneryHandler();
-            h.StartupComplete += (s, e) => h.UpdateAirportData(new AirportInformation { icao = "LSZH", latitude = 47.4582, longitude = 8.5481 });
-            bool done = false;
-            h.SceneryScanned += icao => { done = true; h.StopScanning(); };
-            h.Show();
-            Assert.True(TestEnv.Pump(() => done, 5000));
+            Assert.True(TestEnv.Pump(() => objects.Count == 3 && L<StaticObject>(d, "createObjectsFIFO").Count == 0), Log);
+            TestEnv.Pump(() => false, 1200);
+            Assert.Equal(3, objects.Count);
+            Assert.Equal(3, StandIn.Log.Count(l => l.Contains("<- AICreateSimulatedObject")));
+            SimObject gated = Sim(objects[atGate.guid].objectId);
+            Assert.Equal(new[] { 47.452, 8.562, 90 }, new[] { gated.Latitude, gated.Longitude, gated.Num("PLANE HEADING DEGREES TRUE") });
+            Assert.True(gates.GetGatesForAirport("LSZH").All(g => g.occupied));
+            Assert.Equal(1, Sim(objects[frozen.guid].objectId).Num("IS LATITUDE LONGITUDE FREEZE ON"));
+            Assert.Contains("RequestDataOnSimObject GET_OBJECT_DATA OBJECT_DATA_STRUCT " + objects[frozen.guid].objectId, Log);
+        }
 
-            Assert.Equal(new[] { "LSGG|9", "LSZH|14" }, Rows("SELECT icao, rwid FROM runways ORDER BY icao"));
-            Assert.Equal(new[] { "LSGG|GATE 1 ", "LSGG|Helipad 1", "LSZH|DOCK 7 " }, Rows("SELECT airport, name FROM gates ORDER BY airport, name"));
-            Assert.Equal(new[] { "LSGG", "LSZH" }, Rows("SELECT icao FROM airports ORDER BY icao"));
+        [Fact]
+        public void AnAiOnTopOfAParkedAircraftIsSentAwayWithTplPln()
+        {
+            string dir = TestEnv.NewProfile();
+            Pos("Piper Cub", 47.46);
+            MainDialog d = Start(dir, "aircraft 50\nTITLE = Airbus\nPLANE LATITUDE = 47.46001\nPLANE LONGITUDE = 8.55\nWING SPAN = 100\nAI TRAFFIC STATE = taxi\n");
+            string tpl = Path.Combine(Definitions.Instance.configPath, "TPL.pln");
+
+            Assert.True(TestEnv.Pump(() => Sim(50).Plan == tpl), Log);
+            Assert.Equal(new[] { 0.0, -90 }, new[] { Sim(50).Latitude, Sim(50).Longitude });
+            Assert.Equal(2, new FlightPlan(tpl).waypoints.Count);
+            Assert.Null(StandIn.Objects().Find(o => o.Plan != null && o.Id != 50));
+        }
+
+        [Fact]
+        public void ALockedObjectMovesWithTheUserAndItsNewPlaceIsSaved()
+        {
+            string dir = TestEnv.NewProfile();
+            ObjectPosition drum = Obj(NewScene("Cargo", true), "Fuel Drum", 47.457);
+            MainDialog d = Start(dir);
+            Dictionary<string, StaticObject> objects = Objects(d);
+            Assert.True(TestEnv.Pump(() => objects.ContainsKey(drum.guid)), Log);
+
+            d.SetLockedObject(drum.guid, false);
+            StandIn.Run("set PLANE LATITUDE = 47.47");
+            Assert.True(TestEnv.Pump(() => Math.Abs(Sim(objects[drum.guid].objectId).Latitude - (47.47 + 20 * Ft)) < 1e-6), Log);
+            d.ReleaseLockedObject();
+
+            PositionDatabase saved = JsonConvert.DeserializeObject<PositionDatabase>(File.ReadAllText(Path.Combine(Definitions.Instance.configPath, "positions.json")));
+            Assert.Equal(47.47 + 20 * Ft, saved.scenes[0].scenery[0].latitude, 6);
+            Assert.Null(TestEnv.Get(d, "lockedObject"));
+        }
+
+        [Fact]
+        public void ATransferNearItsDepartureIsCreatedWithItsPlan()
+        {
+            string dir = TestEnv.NewProfile();
+            MainDialog d = Start(dir);
+            Assert.True(TestEnv.Pump(() => TestEnv.Get(d, "userPosition") != null), Log);
+            AiFlightPlan plan = new AiFlightPlan(Path.Combine(dir, "transfer.pln")) { guid = "P1", aiModel = "Piper Cub", depIcao = "LSZH", dplat = 47.4564, dplon = 8.55, arrIcao = "LSGG", aplat = 46.2381, aplon = 6.1089 };
+
+            d.CreateAiWithFlightplan(plan);
+            List<AiInTransfer> transfers = L<AiInTransfer>(d, "aiTransList");
+            Assert.True(TestEnv.Pump(() => transfers.Count == 1 && transfers[0].objectId != Definitions.createId), Log);
+            SimObject ai = Sim(transfers[0].objectId);
+            Assert.Equal(new object[] { "Piper Cub", plan.flightPlanFile, 47.4564 }, new object[] { ai.Title, ai.Plan, Math.Round(ai.Latitude, 4) });
+            Assert.True(d.IsAiInTransit("P1"));
+            Assert.Equal("LSGG", new AiFlightPlan(plan.flightPlanFile).arrIcao);
+        }
+
+        [Fact]
+        public void CreateRequestSlotsAreReusedAndRunOut()
+        {
+            TestEnv.NewProfile();
+            MainDialog d = MainDialog.Instance;
+            List<StaticAircraft> fifo = L<StaticAircraft>(d, "createAiFIFO");
+            GeoLocation here = new GeoLocation(47, 8);
+            for (int i = 0; i < 1000; i++)
+                fifo.Add(new StaticAircraft("A" + i, "t", null, here, false) { baseCreateRequest = MainDialog.DATA_REQUESTS.REQUEST_AI_BASE, createRequestOffset = i });
+            Assert.Equal(-1, d.GetFreeCreateRequestOffset());
+            fifo.RemoveAt(7);
+            Assert.Equal(7, d.GetFreeCreateRequestOffset());
+            Assert.Equal(0, d.GetFreeObjectCreateRequestOffset());
+        }
+
+        [Fact]
+        public void DistanceAndBearingMaths()
+        {
+            GeoLocation a = new GeoLocation(47, 8), north = new GeoLocation(48, 8);
+            Assert.Equal(60.04, GeoCalc.distanceFeet(a, north) / Definitions.NmInFeet, 1);
+            Assert.Equal(0, GeoCalc.degreeBearing(a, north), 6);
+            Assert.Equal(90, GeoCalc.degreeBearing(new GeoLocation(0, 8), new GeoLocation(0, 9)), 6);
+            Assert.Equal(20, GeoCalc.GetAngleBetween(350, 10));
+            Assert.Equal(-20, GeoCalc.GetAngleBetween(10, 350));
+            Assert.Equal(270, GeoCalc.Normalize(-90));
+            GeoLocation p = GeoCalc.FindPointAtDistanceFrom(a, 135, 10);
+            Assert.Equal(10, GeoCalc.distanceFeet(a, p) / Definitions.NmInFeet, 6);
+            Assert.Equal(135, GeoCalc.degreeBearing(a, p), 1);
+            GeoLocation q = GeoCalc.FindPointAtDistanceFrom(a, 270, 500, 0);
+            Assert.Equal(500, GeoCalc.distanceFeet(a, q), 3);
+            Assert.Equal(-1, Math.Sign(q.Longitude - 8));
         }
     }
 }
