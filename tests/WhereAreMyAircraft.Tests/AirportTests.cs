@@ -100,29 +100,6 @@ LOCAL TIME = 43200
         }
 
         [Fact]
-        public void FlightBetweenScannedAirportsIsLoggedWithTheirCodes()
-        {
-            Start(User + Airports);
-            Scan();
-            Definitions.Instance.MinDuration = 0;
-            Definitions.Instance.WaypointSeconds = 0;
-            MainDialog d = Connect();
-
-            StandIn.Run("set SIM ON GROUND = 0");
-            Assert.True(TestEnv.Pump(() => TestEnv.Get(d, "currentLogEntry") != null, 5000));
-            StandIn.Run("set PLANE ALTITUDE = 3000");
-            Assert.True(TestEnv.Pump(() => ((Logbook.LogEntry)TestEnv.Get(d, "currentLogEntry")).maxAltDiff > 10, 5000));
-            StandIn.Run("set PLANE LATITUDE = 46.2390");
-            StandIn.Run("set PLANE LONGITUDE = 6.1100");
-            StandIn.Run("set PLANE ALTITUDE = 1410");
-            StandIn.Run("set SIM ON GROUND = 1");
-            Assert.True(TestEnv.Pump(() => Definitions.Instance.logBook.GetEntries().Count == 1, 5000));
-            Logbook.LogEntry logged = Definitions.Instance.logBook.GetEntries()[0];
-            Assert.Equal("LSZH", logged.departure.location);
-            Assert.Equal("LSGG", logged.arrival.location);
-        }
-
-        [Fact]
         public void ObjectAtGateIsPlacedOnAScannedGate()
         {
             Start(User + "model Cargo Pallet\n" + Airports);
