@@ -22,6 +22,16 @@ namespace WhereAreMyAircraft
 			command.ExecuteNonQuery();
 		}
 
+		/// <summary>
+		/// A command whose values are bound as the parameters @p0, @p1, ... in order.
+		/// </summary>
+		protected SQLiteCommand Command(string sql, params object[] values) {
+			SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
+			for(int i = 0; i < values.Length; i++)
+				command.Parameters.Add(new SQLiteParameter("@p" + i, values[i]));
+			return command;
+		}
+
 		//For increased performance when updating add and delete functions are wrapped with begin/commit
 		public void BeginTransaction() {
 			string sqlBegin = "BEGIN TRANSACTION";

@@ -20,16 +20,6 @@ namespace WhereAreMyAircraft.Database
             ExectueNonQuery("CREATE TABLE IF NOT EXISTS gates (guid TEXT PRIMARY KEY, airport TEXT, name TEXT, latitude REAL, longitude REAL, heading REAL)");
         }
 
-        private SQLiteCommand Command(string sql, params object[] values)
-        {
-            SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
-            for (int i = 0; i < values.Length; i++)
-            {
-                command.Parameters.Add(new SQLiteParameter("@p" + i, values[i]));
-            }
-            return command;
-        }
-
         public void AddAirport(AirportInformation ap)
         {
             Command("INSERT OR REPLACE INTO airports (icao, latitude, longitude) VALUES (@p0, @p1, @p2)",

@@ -20,16 +20,6 @@ namespace WhereAreMyAircraft.Logbook
             ExectueNonQuery("CREATE TABLE IF NOT EXISTS screenshots (entry TEXT, latitude REAL, longitude REAL, altitude REAL, timestamp TEXT, path TEXT)");
         }
 
-        private SQLiteCommand Command(string sql, params object[] values)
-        {
-            SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
-            for (int i = 0; i < values.Length; i++)
-            {
-                command.Parameters.Add(new SQLiteParameter("@p" + i, values[i]));
-            }
-            return command;
-        }
-
         /// <summary>
         /// Stores the entry, replacing an earlier save of the same guid with all its points.
         /// </summary>
