@@ -403,7 +403,12 @@ namespace WhereAreMyAircraft {
                     // This uses the model picked in the combo box; the flight plan is passed as
                     // null when the string is empty or the file does not exist.
                     myKmlHandler.KmlExportLookAt(((ComboItem)comboBoxPlaneModels.SelectedItem).guid, fp);
-                    Process.Start(profile.tempKmzFile);
+                    // Without a viewer the file stays written and the connection stays up.
+                    try {
+                        Process.Start(profile.tempKmzFile);
+                    } catch {
+                        MessageBox.Show("Opening Google Earth failed!");
+                    }
                     break;
 
                 case DATA_REQUESTS.FLIGHTPLAN_ACTIVE:

@@ -159,7 +159,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                 if (period == SIMCONNECT_PERIOD.NEVER || Missing(o, s)) return;
                 Request r = new Request { Req = req, Def = def, Obj = obj, Period = period, Tagged = flags == SIMCONNECT_DATA_REQUEST_FLAG.TAGGED };
                 SendData(r, o, false);
-                r.Next = world.Now + (period == SIMCONNECT_PERIOD.SECOND ? 1000 : 50);
+                r.Next = world.Now + (period == SIMCONNECT_PERIOD.SECOND ? world.Second : 50);
                 if (period != SIMCONNECT_PERIOD.ONCE) requests[Id(req)] = r;
             }, req, def, obj, period, flags);
 
@@ -458,7 +458,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                     continue;
                 }
                 SendData(r, o, false);
-                r.Next = now + (r.Period == SIMCONNECT_PERIOD.SECOND ? 1000 : 50);
+                r.Next = now + (r.Period == SIMCONNECT_PERIOD.SECOND ? world.Second : 50);
             }
         }
 

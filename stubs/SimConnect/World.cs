@@ -62,6 +62,8 @@ namespace Microsoft.FlightSimulator.SimConnect
         internal const double FeetPerMeter = 3.28084;
         public string Path, SimName = "Simulator", AircraftLoaded, FlightPlan = "", Capture, Flights;
         public uint Build;
+        /// <summary>Milliseconds between the replies of a SECOND request (world line "second MS").</summary>
+        public long Second = 1000;
         public bool Quit;
         public uint NextId = 2;
         public readonly List<SimObject> Objects = new List<SimObject>();
@@ -107,6 +109,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                 {
                     case "sim": SimName = rest; break;
                     case "build": Build = uint.Parse(rest); break;
+                    case "second": Second = long.Parse(rest); break;
                     case "flightplan": FlightPlan = Rel(rest); break;
                     case "loaded": AircraftLoaded = rest; break;
                     case "capture": Capture = Rel(rest); break;
