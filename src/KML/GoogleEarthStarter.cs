@@ -20,8 +20,10 @@ namespace WhereAreMyAircraft.KML
             PropertyGrid grid = new PropertyGrid();
             grid.Dock = DockStyle.Fill;
             grid.ToolbarVisible = false;
-            grid.BrowsableAttributes = new AttributeCollection(new CategoryAttribute("Earth viewer"));
             grid.SelectedObject = Definitions.Instance;
+            // Mono's PropertyGrid keeps a filter only once it holds an object, and applies it on Refresh.
+            grid.BrowsableAttributes = new AttributeCollection(new CategoryAttribute("Earth viewer"));
+            grid.Refresh();
             toggle.Name = "buttonToggle";
             toggle.Dock = DockStyle.Bottom;
             toggle.Height = 32;

@@ -17,10 +17,11 @@ namespace WhereAreMyAircraft.Tests
         internal sealed class Dismisser : IDisposable
         {
             public readonly List<string> Texts = new List<string>();
-            private readonly Timer timer = new Timer { Interval = 50 };
+            private readonly Timer timer = new Timer();
 
-            public Dismisser()
+            public Dismisser(int everyMs = 50)
             {
+                timer.Interval = everyMs;
                 timer.Tick += (s, e) =>
                 {
                     foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
