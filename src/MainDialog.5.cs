@@ -656,9 +656,9 @@ namespace WhereAreMyAircraft
                                 if (!AccelerationActive)
                                 {
                                     // Acceleration switches on only once the aircraft is farther
-                                    // than the configured distance from departure. It switches off
-                                    // again near arrival.
-                                    if (distDep > profile.AutostartDistanceDeparture)
+                                    // than the configured distances from departure and arrival. It
+                                    // switches off again near arrival.
+                                    if (distDep > profile.AutostartDistanceDeparture && distArr > profile.AutostartDistanceArrival)
                                     {
                                         /* Activate */
                                         AccelerationActive = true;
@@ -682,7 +682,8 @@ namespace WhereAreMyAircraft
                             {
                                 simconnect.Text(SIMCONNECT_TEXT_TYPE.PRINT_MAGENTA, 1, EVENTS.MESSAGE, "Time machine active");
                             }
-                            double crosstrackDist = Math.Abs(userSus.crossTrackDist);
+                            // GPS WP CROSS TRK comes in metres; the profile's limits are nautical miles.
+                            double crosstrackDist = Math.Abs(userSus.crossTrackDist) / Definitions.NmInMeters;
                             double minDistance = 999999;
                             double myBearing = 0;
                             GeoLocation closestWaypoint = null;
@@ -1457,6 +1458,9 @@ namespace WhereAreMyAircraft
                         // disabled for the session.
                         if (userAc2.simulationRate == 0)
                         {
+                            // Stopped first: the loop's next replies would otherwise open this
+                            // message again and again inside its own modal loop.
+                            simconnect.RequestDataOnSimObject(DATA_REQUESTS.INITIALIZE_LOOP, DEFINITIONS.AC_POSITIONSTRUCT, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.NEVER, 0, 0, 0, 0);
                             TimedMessage forcedMessage = new TimedMessage("Time Machine has been disabled: SimConnect doesn't report the simulation rate!", 5);
                             forcedMessage.StartPosition = FormStartPosition.CenterParent;
                             forcedMessage.ShowDialog(this);
