@@ -280,9 +280,11 @@ namespace Microsoft.FlightSimulator.SimConnect
             world.SystemEvent("FlightLoaded", 0, path);
         }, file);
 
+        /// <summary>A name without extension gets ".flt".</summary>
         public void FlightSave(string file, string title, string description, uint flags) => Do("FlightSave", s =>
         {
             string path = world.Resolve(file);
+            if (System.IO.Path.GetExtension(path).Length == 0) path += ".flt";
             world.SaveFlight(path, title, description);
             world.SystemEvent("FlightSaved", 0, path);
         }, file, title, description, flags);
@@ -468,7 +470,13 @@ namespace Microsoft.FlightSimulator.SimConnect
             Send("OnRecvEvent " + Label(ev) + " " + Fmt(r), () => OnRecvEvent?.Invoke(this, r));
         }
 
-        internal void SendQuit() => Send("OnRecvQuit", () => OnRecvQuit?.Invoke(this, new SIMCONNECT_RECV()));
+        /// <summary>The simulator quits: OnRecvQuit, then this connection gets nothing more (the program may not dispose it).</summary>
+        internal void SendQuit()
+        {
+            Send("OnRecvQuit", () => OnRecvQuit?.Invoke(this, new SIMCONNECT_RECV()));
+            requests.Clear();
+            world.Detach(this);
+        }
 
         void SendException(uint code, uint sendId)
         {
