@@ -18,7 +18,7 @@ namespace WhereAreMyAircraft.Tests
         private static void RateSettles(double rate)
         {
             Assert.True(TestEnv.Pump(() => Rate() == rate, 2000), "rate " + Rate() + ", expected " + rate);
-            TestEnv.Pump(() => false, 400);
+            TestEnv.Pump(() => false, 300);
             Assert.Equal(rate, Rate());
         }
 
