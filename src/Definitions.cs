@@ -185,11 +185,12 @@ namespace WhereAreMyAircraft
 
         private string DegreesMinutesSeconds(double value, string degreeFormat)
         {
-            int degrees = (int)value;
-            double minutes = (value - degrees) * 60;
-            int wholeMinutes = (int)minutes;
-            double seconds = (minutes - wholeMinutes) * 60;
-            return degrees.ToString(degreeFormat, culture) + "° " + wholeMinutes.ToString(culture) + "' " + seconds.ToString("F2", culture) + "\"";
+            // Rounded to hundredths of a second first, so 8.1 gives 6' 0.00" and not 5' 60.00".
+            long hundredths = (long)Math.Round(value * 360000);
+            long degrees = hundredths / 360000;
+            long minutes = hundredths % 360000 / 6000;
+            double seconds = hundredths % 6000 / 100.0;
+            return degrees.ToString(degreeFormat, culture) + "° " + minutes.ToString(culture) + "' " + seconds.ToString("F2", culture) + "\"";
         }
 
         public bool isProcessRunning(string name)
