@@ -486,7 +486,7 @@ namespace WhereAreMyAircraft
                                     
                                     try
                                     {
-                                        foreach (FileInfo fileInfo in docDir.GetFiles(autosavedFlights[0] + ".*"))
+                                        foreach (FileInfo fileInfo in docDir.GetFiles(System.IO.Path.GetFileName(autosavedFlights[0]) + ".*"))
                                         {
                                             fileInfo.Delete();
                                         }
@@ -656,9 +656,9 @@ namespace WhereAreMyAircraft
                                 if (!AccelerationActive)
                                 {
                                     // Acceleration switches on only once the aircraft is farther
-                                    // than the configured distance from departure. It switches off
-                                    // again near arrival.
-                                    if (distDep > profile.AutostartDistanceDeparture)
+                                    // than the configured distances from departure and arrival. It
+                                    // switches off again near arrival.
+                                    if (distDep > profile.AutostartDistanceDeparture && distArr > profile.AutostartDistanceArrival)
                                     {
                                         /* Activate */
                                         AccelerationActive = true;
@@ -682,7 +682,8 @@ namespace WhereAreMyAircraft
                             {
                                 simconnect.Text(SIMCONNECT_TEXT_TYPE.PRINT_MAGENTA, 1, EVENTS.MESSAGE, "Time machine active");
                             }
-                            double crosstrackDist = Math.Abs(userSus.crossTrackDist);
+                            // GPS WP CROSS TRK comes in metres; the profile's limits are nautical miles.
+                            double crosstrackDist = Math.Abs(userSus.crossTrackDist) / Definitions.NmInMeters;
                             double minDistance = 999999;
                             double myBearing = 0;
                             GeoLocation closestWaypoint = null;
@@ -1117,12 +1118,13 @@ namespace WhereAreMyAircraft
                             }
                             else if (iObjPos.atGate)
                             {
-                                List<Database.GateInformation> gates = profile.gateinfo.GetGatesForAirport(iObjPos.createOnIcao);
+                                // A free gate is drawn; with none free nothing is created or
+                                // queued this tick, so no request slot stays taken.
+                                List<Database.GateInformation> gates = profile.gateinfo.GetGatesForAirport(iObjPos.createOnIcao)?.FindAll(g => !g.occupied);
+                                if (gates == null || gates.Count == 0) continue;
                                 if (gates != null && gates.Count > 0)
                                 {
                                     Database.GateInformation gate = gates[rnd.Next(gates.Count)];
-                                    // An occupied gate is skipped, and nothing is created this
-                                    // tick. The object is still added to createObjectsFIFO below.
                                     if (!gate.occupied)
                                     {
                                         gate.occupied = true;
@@ -1416,9 +1418,9 @@ namespace WhereAreMyAircraft
                             double bearing = GeoCalc.degreeBearing(userPosition, candidate.location);
                             // The nearest parked aircraft becomes the load target when it is
                             // within the combined half wingspans and within 60 degrees of the
-                            // user's heading. The heading difference is not wrapped.
+                            // user's heading, either side of north.
                             if (candidateDist > 0 && candidateDist < (userPosition.Wingspan + candidate.location.Wingspan)
-                                && Math.Abs((GeoCalc.RadiansToDegrees(userPosition.Heading) - bearing)) < 60)
+                                && Math.Abs(GeoCalc.GetAngleBetween(GeoCalc.RadiansToDegrees(userPosition.Heading), bearing)) < 60)
                             {
                                 if (posToLoad == null)
                                 {
@@ -1457,6 +1459,9 @@ namespace WhereAreMyAircraft
                         // disabled for the session.
                         if (userAc2.simulationRate == 0)
                         {
+                            // Stopped first: the loop's next replies would otherwise open this
+                            // message again and again inside its own modal loop.
+                            simconnect.RequestDataOnSimObject(DATA_REQUESTS.INITIALIZE_LOOP, DEFINITIONS.AC_POSITIONSTRUCT, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.NEVER, 0, 0, 0, 0);
                             TimedMessage forcedMessage = new TimedMessage("Time Machine has been disabled: SimConnect doesn't report the simulation rate!", 5);
                             forcedMessage.StartPosition = FormStartPosition.CenterParent;
                             forcedMessage.ShowDialog(this);

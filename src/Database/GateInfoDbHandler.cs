@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Linq;
 
 namespace WhereAreMyAircraft.Database
 {
@@ -17,16 +18,6 @@ namespace WhereAreMyAircraft.Database
             ExectueNonQuery("CREATE TABLE IF NOT EXISTS airports (icao TEXT PRIMARY KEY, latitude REAL, longitude REAL)");
             ExectueNonQuery("CREATE TABLE IF NOT EXISTS runways (icao TEXT, rwid TEXT, latitude REAL, longitude REAL, altitude REAL, heading REAL, length REAL, width REAL)");
             ExectueNonQuery("CREATE TABLE IF NOT EXISTS gates (guid TEXT PRIMARY KEY, airport TEXT, name TEXT, latitude REAL, longitude REAL, heading REAL)");
-        }
-
-        private SQLiteCommand Command(string sql, params object[] values)
-        {
-            SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
-            for (int i = 0; i < values.Length; i++)
-            {
-                command.Parameters.Add(new SQLiteParameter("@p" + i, values[i]));
-            }
-            return command;
         }
 
         public void AddAirport(AirportInformation ap)
@@ -67,13 +58,12 @@ namespace WhereAreMyAircraft.Database
         }
 
         /// <summary>
-        /// The nearest airport within maxDistanceNm nautical miles, or null. Only the latitude
+        /// The airports within maxDistanceNm nautical miles, nearest first. Only the latitude
         /// band that can hold such an airport is read.
         /// </summary>
-        public AirportInformation GetClosestAirport(GeoLocation loc, double maxDistanceNm)
+        public List<AirportInformation> GetAirports(GeoLocation loc, double maxDistanceNm)
         {
-            AirportInformation closest = null;
-            double closestDist = maxDistanceNm * Definitions.NmInFeet;
+            List<KeyValuePair<double, AirportInformation>> found = new List<KeyValuePair<double, AirportInformation>>();
             double band = maxDistanceNm / 60.0;
             using (SQLiteDataReader reader = Command("SELECT icao, latitude, longitude FROM airports WHERE latitude BETWEEN @p0 AND @p1",
                 loc.Latitude - band, loc.Latitude + band).ExecuteReader())
@@ -85,14 +75,18 @@ namespace WhereAreMyAircraft.Database
                     ap.latitude = Convert.ToDouble(reader["latitude"]);
                     ap.longitude = Convert.ToDouble(reader["longitude"]);
                     double dist = GeoCalc.distanceFeet(loc, new GeoLocation(ap.latitude, ap.longitude));
-                    if (dist <= closestDist)
-                    {
-                        closest = ap;
-                        closestDist = dist;
-                    }
+                    if (dist <= maxDistanceNm * Definitions.NmInFeet) found.Add(new KeyValuePair<double, AirportInformation>(dist, ap));
                 }
             }
-            return closest;
+            return found.OrderBy(p => p.Key).Select(p => p.Value).ToList();
+        }
+
+        /// <summary>
+        /// The nearest airport within maxDistanceNm nautical miles, or null.
+        /// </summary>
+        public AirportInformation GetClosestAirport(GeoLocation loc, double maxDistanceNm)
+        {
+            return GetAirports(loc, maxDistanceNm).FirstOrDefault();
         }
 
         public List<GateInformation> GetGatesForAirport(string icao)
@@ -118,6 +112,18 @@ namespace WhereAreMyAircraft.Database
             }
             gateCache[icao] = gates;
             return gates;
+        }
+
+        /// <summary>
+        /// The scanned airport with this ICAO code, or null.
+        /// </summary>
+        public AirportInformation GetAirport(string icao)
+        {
+            using (SQLiteDataReader reader = Command("SELECT latitude, longitude FROM airports WHERE icao = @p0", icao).ExecuteReader())
+            {
+                if (!reader.Read()) return null;
+                return new AirportInformation { icao = icao, latitude = Convert.ToDouble(reader["latitude"]), longitude = Convert.ToDouble(reader["longitude"]) };
+            }
         }
     }
 }

@@ -159,7 +159,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                 if (period == SIMCONNECT_PERIOD.NEVER || Missing(o, s)) return;
                 Request r = new Request { Req = req, Def = def, Obj = obj, Period = period, Tagged = flags == SIMCONNECT_DATA_REQUEST_FLAG.TAGGED };
                 SendData(r, o, false);
-                r.Next = world.Now + (period == SIMCONNECT_PERIOD.SECOND ? 1000 : 50);
+                r.Next = world.Now + (period == SIMCONNECT_PERIOD.SECOND ? world.Second : 50);
                 if (period != SIMCONNECT_PERIOD.ONCE) requests[Id(req)] = r;
             }, req, def, obj, period, flags);
 
@@ -280,9 +280,11 @@ namespace Microsoft.FlightSimulator.SimConnect
             world.SystemEvent("FlightLoaded", 0, path);
         }, file);
 
+        /// <summary>A name without extension gets ".flt".</summary>
         public void FlightSave(string file, string title, string description, uint flags) => Do("FlightSave", s =>
         {
             string path = world.Resolve(file);
+            if (System.IO.Path.GetExtension(path).Length == 0) path += ".flt";
             world.SaveFlight(path, title, description);
             world.SystemEvent("FlightSaved", 0, path);
         }, file, title, description, flags);
@@ -458,7 +460,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                     continue;
                 }
                 SendData(r, o, false);
-                r.Next = now + (r.Period == SIMCONNECT_PERIOD.SECOND ? 1000 : 50);
+                r.Next = now + (r.Period == SIMCONNECT_PERIOD.SECOND ? world.Second : 50);
             }
         }
 
@@ -468,7 +470,13 @@ namespace Microsoft.FlightSimulator.SimConnect
             Send("OnRecvEvent " + Label(ev) + " " + Fmt(r), () => OnRecvEvent?.Invoke(this, r));
         }
 
-        internal void SendQuit() => Send("OnRecvQuit", () => OnRecvQuit?.Invoke(this, new SIMCONNECT_RECV()));
+        /// <summary>The simulator quits: OnRecvQuit, then this connection gets nothing more (the program may not dispose it).</summary>
+        internal void SendQuit()
+        {
+            Send("OnRecvQuit", () => OnRecvQuit?.Invoke(this, new SIMCONNECT_RECV()));
+            requests.Clear();
+            world.Detach(this);
+        }
 
         void SendException(uint code, uint sendId)
         {
