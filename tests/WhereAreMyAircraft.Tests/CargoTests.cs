@@ -87,7 +87,7 @@ namespace WhereAreMyAircraft.Tests
             Find<Button>(ed, "buttonUnload").PerformClick();
 
             Assert.Equal("Baggage: 22 lbs", tv.Nodes[1].Text);
-            Assert.Equal(0, tv.Nodes[1].Nodes.Count);
+            Assert.Empty(tv.Nodes[1].Nodes);
             ObjectPosition o = Assert.Single(Definitions.Instance.GetSceneByTitle("Unloaded Objects").scenery);
             Assert.Equal("Cargo Pallet", o.title);
             GeoLocation user = new GeoLocation(47.4564, 8.55);
