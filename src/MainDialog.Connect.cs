@@ -352,13 +352,13 @@ namespace WhereAreMyAircraft
                         {
                             if (objpos.atGate)
                             {
-                                List<GateInformation> glist = profile.gateinfo.GetGatesForAirport(objpos.createOnIcao);
+                                // A free gate is drawn; with none free nothing is created or
+                                // queued, so no request slot stays taken.
+                                List<GateInformation> glist = profile.gateinfo.GetGatesForAirport(objpos.createOnIcao)?.FindAll(g => !g.occupied);
+                                if (glist == null || glist.Count == 0) return;
                                 if (glist != null && glist.Count > 0)
                                 {
                                     GateInformation ginfo = glist[rnd.Next(glist.Count)];
-                                    // If the random gate is occupied, or the airport has no gates,
-                                    // nothing is created, yet the entry is still queued below with
-                                    // its request offset.
                                     if (!ginfo.occupied)
                                     {
                                         ginfo.occupied = true;
