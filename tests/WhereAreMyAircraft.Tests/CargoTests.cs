@@ -140,8 +140,13 @@ namespace WhereAreMyAircraft.Tests
         public void CargoWithoutAPositionDoesNotOpen()
         {
             StandIn.Reset();
-            TestEnv.NewProfile();
-            Assert.Null(OpenCargo(MainDialog.Instance));
+            TestEnv.World(TestEnv.NewProfile(), World);
+            MainDialog d = MainDialog.Instance;
+            d.WindowState = FormWindowState.Minimized;
+            TestEnv.Click(d, "buttonLoad_Click");
+            // connected, but no position received yet
+            Assert.NotNull(TestEnv.Get(d, "simconnect"));
+            Assert.Null(OpenCargo(d));
         }
 
         [Fact]
