@@ -21,7 +21,7 @@ namespace WhereAreMyAircraft
             grid.BrowsableAttributes = new AttributeCollection(new CategoryAttribute("General"));
             grid.Refresh();
             Button scan = new Button { Name = "buttonScan", Text = "Scan scenery", Dock = DockStyle.Bottom, Height = 30 };
-            scan.Click += (s, e) => new SceneryScanner().Show();
+            scan.Click += (s, e) => MainDialog.Instance.DebugSceneryScanner();
             Controls.AddRange(new Control[] { grid, scan });
             FormClosed += (s, e) => Definitions.Instance.WriteXML();
         }

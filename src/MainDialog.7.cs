@@ -83,7 +83,7 @@ namespace WhereAreMyAircraft
             }
         }
 
-        private void DebugSceneryScanner()
+        internal void DebugSceneryScanner()
         {
             // This function is only here for debug purposes and/or power users.
             // It is useful to analyse your scenery regions and poi files.
