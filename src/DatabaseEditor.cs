@@ -23,7 +23,7 @@ namespace WhereAreMyAircraft
         private TextBox icaoBox = new TextBox();
         private Label transitLabel = new Label();
         private CheckBox activeBox = new CheckBox();
-        private Button warpButton, sendButton, warpObjectButton;
+        private Button warpObjectButton;
         private List<string> models = new List<string>();
 
         public DatabaseEditor()
@@ -36,10 +36,10 @@ namespace WhereAreMyAircraft
             Add(new Label(), "AI model", 8, 214, 60, 20);
             Add(aiModelBox, "", 70, 211, 238, 21).DropDownStyle = ComboBoxStyle.DropDownList;
             aiModelBox.SelectionChangeCommitted += ModelChosen;
-            warpButton = AddButton("Warp", 8, 242, WarpClick);
+            AddButton("Warp", 8, 242, WarpClick);
             AddButton("Delete", 108, 242, DeleteClick);
             Add(icaoBox, "", 8, 282, 90, 21);
-            sendButton = AddButton("Send as AI", 108, 278, SendClick);
+            AddButton("Send as AI", 108, 278, SendClick);
             Add(transitLabel, "", 208, 283, 100, 20);
             Add(sceneList, "", 320, 8, 292, 110).SelectedIndexChanged += SceneSelected;
             Add(activeBox, "Active", 320, 122, 100, 22).Click += ActiveClick;
@@ -70,8 +70,6 @@ namespace WhereAreMyAircraft
         /// </summary>
         public void Initialize(string guid)
         {
-            // Warping and sending need the user's aircraft, which a possible save implies.
-            warpButton.Enabled = sendButton.Enabled = warpObjectButton.Enabled = MainDialog.Instance.SavePossible;
             positionList.Items.Clear();
             foreach (AircraftPosition p in profile.database.positions)
             {

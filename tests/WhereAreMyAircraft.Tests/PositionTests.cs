@@ -164,7 +164,6 @@ namespace WhereAreMyAircraft.Tests
             Assert.False(saved.scenes[0].active);
             ComboBox combo = (ComboBox)TestEnv.Get(d, "comboBoxPlaneModels");
             Assert.Equal("B", ((ComboItem)Assert.Single(combo.Items)).guid);
-            File.WriteAllText("/tmp/i4/log.txt", string.Join("\n", StandIn.Log));
             Assert.Contains(StandIn.Log, l => l.Contains("AICreateEnrouteATCAircraft \"Piper Cub Red\""));
             Assert.Equal(2, StandIn.Log.Count(l => l.Contains("SetDataOnSimObject SET_POSITIONSTRUCT 0")));
         }
