@@ -114,8 +114,10 @@ namespace WhereAreMyAircraft.Tests
             d.WindowState = FormWindowState.Minimized;
             TestEnv.Click(d, "buttonLoad_Click");
             System.Collections.Generic.Dictionary<string, StaticObject> objects = (System.Collections.Generic.Dictionary<string, StaticObject>)TestEnv.Get(d, "staticObjects");
-            Assert.True(TestEnv.Pump(() => d.SavePossible && objects.ContainsKey("O") && objects["O"].objectId != Definitions.createId, 5000));
+            System.Collections.Generic.List<StaticAircraft> parked = (System.Collections.Generic.List<StaticAircraft>)TestEnv.Get(d, "staticAircraft");
+            Assert.True(TestEnv.Pump(() => d.SavePossible && objects.ContainsKey("O") && objects["O"].objectId != Definitions.createId && parked.Exists(p => p.guid == "A"), 5000));
             uint objectId = objects["O"].objectId;
+            uint parkedId = parked.Find(p => p.guid == "A").objectId;
             TestEnv.Set(d, "posToLoad", new StaticAircraft("B", b.title, null, b.GetLoc(), false));
 
             string selected = null, transit = null;
@@ -159,6 +161,7 @@ namespace WhereAreMyAircraft.Tests
             Assert.True(locked);
             Assert.Null(TestEnv.Get(d, "lockedObject"));
             Assert.Contains(StandIn.Log, l => l.Contains("AIRemoveObject " + objectId));
+            Assert.Contains(StandIn.Log, l => l.Contains("AIRemoveObject " + parkedId + " "));
             PositionDatabase saved = Saved();
             Assert.Equal("Piper Cub Red", Assert.Single(saved.positions).aiModel);
             Assert.False(saved.scenes[0].active);
