@@ -35,7 +35,7 @@ namespace WhereAreMyAircraft
         public static bool creationLog = false;
         public static bool TrackStartup = false;
         public const double NmInFeet = 6076.12, NmInMeters = 1852, MetersInFeet = 3.28084;
-        public const string flightPlanSuffix = ".FLT", configDirSuffix = "", PROCNAME = "FlightSimulator", APPNAME = "Microsoft Flight Simulator";
+        public const string flightPlanSuffix = ".FLT", configDirSuffix = "", PROCNAME = "FlightSimulator", APPNAME = "the simulator";
 
         public string version;
         public CultureInfo numberFormat = CultureInfo.InvariantCulture;
