@@ -23,7 +23,7 @@ namespace WhereAreMyAircraft.Helpers
             label.Dock = DockStyle.Fill;
             label.TextAlign = ContentAlignment.MiddleCenter;
             Controls.Add(label);
-            closeTimer.Interval = Math.Max(1, seconds) * 1000;
+            closeTimer.Interval = seconds * 1000;
             closeTimer.Tick += (s, e) => Close();
             Shown += (s, e) => closeTimer.Start();
             FormClosed += (s, e) => closeTimer.Dispose();
