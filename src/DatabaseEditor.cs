@@ -9,7 +9,7 @@ namespace WhereAreMyAircraft
 {
     /// <summary>
     /// Edits the position database: saved aircraft (delete, warp, AI model, send to an airport
-    /// as AI traffic) and scenes (on/off, warp to an object, move an object with the user).
+    /// as AI traffic) and scenes (on/off, warp to an object, move an object with the user or with the move keys).
     /// Every change is written to the database at once; the main window refreshes on close.
     /// </summary>
     public class DatabaseEditor : Form
@@ -31,7 +31,7 @@ namespace WhereAreMyAircraft
             Text = "Database";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
-            ClientSize = new Size(620, 320);
+            ClientSize = new Size(720, 320);
             Add(positionList, "", 8, 8, 300, 200).SelectedIndexChanged += PositionSelected;
             Add(new Label(), "AI model", 8, 214, 60, 20);
             Add(aiModelBox, "", 70, 211, 238, 21).DropDownStyle = ComboBoxStyle.DropDownList;
@@ -41,12 +41,13 @@ namespace WhereAreMyAircraft
             Add(icaoBox, "", 8, 282, 90, 21);
             AddButton("Send as AI", 108, 278, SendClick);
             Add(transitLabel, "", 208, 283, 100, 20);
-            Add(sceneList, "", 320, 8, 292, 110).SelectedIndexChanged += SceneSelected;
+            Add(sceneList, "", 320, 8, 392, 110).SelectedIndexChanged += SceneSelected;
             Add(activeBox, "Active", 320, 122, 100, 22).Click += ActiveClick;
-            Add(objectList, "", 320, 150, 292, 120);
+            Add(objectList, "", 320, 150, 392, 120);
             warpObjectButton = AddButton("Warp", 320, 278, (s, e) => { if (SelectedGuid(objectList) != null) MainDialog.Instance.WarpToStaticObject(SelectedGuid(objectList)); });
             AddButton("Lock", 420, 278, (s, e) => { if (SelectedGuid(objectList) != null) MainDialog.Instance.SetLockedObject(SelectedGuid(objectList), false); });
-            AddButton("Release", 520, 278, (s, e) => MainDialog.Instance.ReleaseLockedObject());
+            AddButton("Shift", 520, 278, (s, e) => { if (SelectedGuid(objectList) != null) MainDialog.Instance.SetLockedObject(SelectedGuid(objectList), true); });
+            AddButton("Release", 620, 278, (s, e) => MainDialog.Instance.ReleaseLockedObject());
         }
 
         private T Add<T>(T c, string text, int x, int y, int w, int h) where T : Control

@@ -90,15 +90,33 @@ namespace WhereAreMyAircraft.Tests
                 return drum = Definitions.Instance.AddSceneryToDataBase(Definitions.Instance.AddSceneToDataBase("Yard").guid, at);
             });
             uint id = CargoTests.Static(d)[drum.guid].objectId;
-            double lon = StandIn.Object(id).Longitude;
-            d.SetLockedObject(drum.guid, true);
-            Keys3(d, Keys.Right, true);
-            Assert.True(TestEnv.Pump(() => StandIn.Object(id).Longitude > lon + 0.00005, 3000));
-            Keys3(d, Keys.Right, false);
+            double lon = StandIn.Object(id).Longitude, lat = StandIn.Object(id).Latitude, moved = 0, movedLat = 0;
+            bool lockedWithoutSelection = true, movedByKeys = false;
+            Timer t = new Timer { Interval = 100 };
+            t.Tick += (s, e) =>
+            {
+                t.Stop();
+                DatabaseEditor ed = DatabaseEditor.Instance;
+                Button shift = ed.Controls.OfType<Button>().First(c => c.Text == "Shift");
+                shift.PerformClick();
+                lockedWithoutSelection = TestEnv.Get(d, "lockedObject") != null;
+                ((ListBox)TestEnv.Get(ed, "sceneList")).SelectedIndex = 0;
+                ((ListBox)TestEnv.Get(ed, "objectList")).SelectedIndex = 0;
+                shift.PerformClick();
+                Keys3(d, Keys.Right, true);
+                movedByKeys = TestEnv.Pump(() => StandIn.Object(id).Longitude > lon + 0.00005, 3000);
+                Keys3(d, Keys.Right, false);
+                moved = StandIn.Object(id).Longitude;
+                movedLat = StandIn.Object(id).Latitude;
+                ed.Controls.OfType<Button>().First(c => c.Text == "Release").PerformClick();
+                ed.Close();
+            };
+            t.Start();
+            TestEnv.Click(d, "buttonDatabase_Click");
+            Assert.False(lockedWithoutSelection);
+            Assert.True(movedByKeys);
             Assert.Equal(8.55, StandIn.Object(1).Longitude, 9);
-            Assert.Equal(drum.latitude, StandIn.Object(id).Latitude, 9);
-            double moved = StandIn.Object(id).Longitude;
-            d.ReleaseLockedObject();
+            Assert.Equal(lat, movedLat, 9);
             Assert.Equal(moved, Definitions.Instance.GetSceneryObject(drum.guid).longitude, 9);
         }
 

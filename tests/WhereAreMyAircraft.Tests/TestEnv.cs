@@ -56,6 +56,8 @@ namespace WhereAreMyAircraft.Tests
                 d.Dispose();
             }
             f.SetValue(null, null);
+            // the editor keeps the profile it was made with: a new profile gets a new editor
+            (Get(typeof(DatabaseEditor), "instance") as Form)?.Dispose();
         }
 
         /// <summary>
