@@ -9,8 +9,9 @@ namespace WhereAreMyAircraft
 {
     /// <summary>
     /// Edits the position database: saved aircraft (delete, warp, AI model, send to an airport
-    /// as AI traffic) and scenes (on/off, warp to an object, move an object with the user or with the move keys).
-    /// Every change is written to the database at once; the main window refreshes on close.
+    /// as AI traffic) and scenes (on/off, warp to an object, move an object with the user or with
+    /// the move keys). Every change is written to the database at once; the main window refreshes
+    /// on close.
     /// </summary>
     public class DatabaseEditor : Form
     {
