@@ -32,7 +32,7 @@ namespace WhereAreMyAircraft
             Text = "Database";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
-            ClientSize = new Size(720, 320);
+            ClientSize = new Size(620, 320);
             Add(positionList, "", 8, 8, 300, 200).SelectedIndexChanged += PositionSelected;
             Add(new Label(), "AI model", 8, 214, 60, 20);
             Add(aiModelBox, "", 70, 211, 238, 21).DropDownStyle = ComboBoxStyle.DropDownList;
@@ -42,13 +42,13 @@ namespace WhereAreMyAircraft
             Add(icaoBox, "", 8, 282, 90, 21);
             AddButton("Send as AI", 108, 278, SendClick);
             Add(transitLabel, "", 208, 283, 100, 20);
-            Add(sceneList, "", 320, 8, 392, 110).SelectedIndexChanged += SceneSelected;
+            Add(sceneList, "", 320, 8, 292, 110).SelectedIndexChanged += SceneSelected;
             Add(activeBox, "Active", 320, 122, 100, 22).Click += ActiveClick;
-            Add(objectList, "", 320, 150, 392, 120);
-            warpObjectButton = AddButton("Warp", 320, 278, (s, e) => { if (SelectedGuid(objectList) != null) MainDialog.Instance.WarpToStaticObject(SelectedGuid(objectList)); });
-            AddButton("Lock", 420, 278, (s, e) => { if (SelectedGuid(objectList) != null) MainDialog.Instance.SetLockedObject(SelectedGuid(objectList), false); });
-            AddButton("Shift", 520, 278, (s, e) => { if (SelectedGuid(objectList) != null) MainDialog.Instance.SetLockedObject(SelectedGuid(objectList), true); });
-            AddButton("Release", 620, 278, (s, e) => MainDialog.Instance.ReleaseLockedObject());
+            Add(objectList, "", 320, 150, 292, 120);
+            warpObjectButton = AddButton("Warp", 320, 278, (s, e) => { if (SelectedGuid(objectList) != null) MainDialog.Instance.WarpToStaticObject(SelectedGuid(objectList)); }, 70);
+            AddButton("Lock", 394, 278, (s, e) => { if (SelectedGuid(objectList) != null) MainDialog.Instance.SetLockedObject(SelectedGuid(objectList), false); }, 70);
+            AddButton("Shift", 468, 278, (s, e) => { if (SelectedGuid(objectList) != null) MainDialog.Instance.SetLockedObject(SelectedGuid(objectList), true); }, 70);
+            AddButton("Release", 542, 278, (s, e) => MainDialog.Instance.ReleaseLockedObject(), 70);
         }
 
         private T Add<T>(T c, string text, int x, int y, int w, int h) where T : Control
@@ -59,9 +59,9 @@ namespace WhereAreMyAircraft
             return c;
         }
 
-        private Button AddButton(string text, int x, int y, EventHandler click)
+        private Button AddButton(string text, int x, int y, EventHandler click, int w = 92)
         {
-            Button b = Add(new Button(), text, x, y, 92, 28);
+            Button b = Add(new Button(), text, x, y, w, 28);
             b.Click += click;
             return b;
         }
