@@ -65,8 +65,14 @@ namespace WhereAreMyAircraft.Tests
 
             // autostart: the simulator quits, the program shuts down after it
             StandIn.Run("quit");
-            Assert.True(TestEnv.Pump(() => ((Timer)TestEnv.Get(d, "shutdownTimer")).Enabled, 2000));
-            d.ShutDown();
+            Timer shutdown = (Timer)TestEnv.Get(d, "shutdownTimer");
+            Assert.True(TestEnv.Pump(() => shutdown.Enabled, 2000));
+            // the countdown shuts the dialog down itself on the tick after the tenth
+            for (int i = 0; i < 10; i++) TestEnv.Click(d, "shutdownTimer_Tick");
+            Assert.True(shutdown.Enabled);
+            TestEnv.Click(d, "shutdownTimer_Tick");
+            Assert.False(shutdown.Enabled);
+            Assert.Null(TestEnv.Get(typeof(MainDialog), "instance"));
             Definitions reread = new Definitions();
             Assert.Equal((true, true, true, true), (reread.Autostart, reread.Autowarp, reread.Autosave, reread.Autominimize));
             reread.CloseDatabase();
