@@ -161,8 +161,8 @@ namespace WhereAreMyAircraft {
                                 if (real.objectId != data.dwObjectID) continue;
                                 done = true;
                                 // The altitude is reduced by the static CG-to-ground offset, so
-                                // the stored value is ground-referenced; the new-aircraft
-                                // constructor below gets the raw altitude.
+                                // the stored value is ground-referenced, as for a new aircraft
+                                // below.
                                 real.update(aisus.latitude, aisus.longitude, aisus.altitude - aisus.staticCgToGnd, aisus.heading, aisus.pitch, aisus.bank, aisus.trafficState);
                                 break;
                             }
@@ -176,7 +176,7 @@ namespace WhereAreMyAircraft {
                                     if (aisus.atcType != null && aisus.atcType.Length > 0)
                                         type = aisus.atcType;
                                 }
-                                AiAircraft model = new AiAircraft(data.dwObjectID, aisus.title, aisus.atcId, type, aisus.atcAirline, aisus.flightNumber, aisus.trafficState, aisus.numberOfEngines, aisus.engineType, aisus.wingspan, new GeoLocation(aisus.latitude, aisus.longitude, aisus.altitude));
+                                AiAircraft model = new AiAircraft(data.dwObjectID, aisus.title, aisus.atcId, type, aisus.atcAirline, aisus.flightNumber, aisus.trafficState, aisus.numberOfEngines, aisus.engineType, aisus.wingspan, new GeoLocation(aisus.latitude, aisus.longitude, aisus.altitude - aisus.staticCgToGnd));
                                 realAi.Add(model);
                             }
 

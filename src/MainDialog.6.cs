@@ -555,7 +555,7 @@ namespace WhereAreMyAircraft
         {
             ComboBox senderComboBox = (ComboBox)sender;
             int width = senderComboBox.DropDownWidth;
-            Graphics g = senderComboBox.CreateGraphics();
+            using Graphics g = senderComboBox.CreateGraphics();
             Font font = senderComboBox.Font;
             // The scrollbar width is only added when the list is longer than the visible item
             // count, because only then does a scrollbar take space.
@@ -740,11 +740,10 @@ namespace WhereAreMyAircraft
             
             currentLogEntry = entry;
             currentLogEntry.setIDs = 0;
-            // setIDs is raised to one past the highest route point id seen. Because of the strict
-            // > comparison, ids are only compared against the running value.
+            // setIDs is raised to one past the highest route point id seen.
             foreach (LogSet l in entry.route)
             {
-                if (l.id > currentLogEntry.setIDs)
+                if (l.id >= currentLogEntry.setIDs)
                     currentLogEntry.setIDs = l.id + 1;
             } 
             // remove last point

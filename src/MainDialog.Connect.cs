@@ -509,10 +509,9 @@ namespace WhereAreMyAircraft
                     {
                         RemoveAllModels();
                         LoadFlight(fn);
-                        // fn minus its last 4 characters assumes a three-letter extension. For
-                        // example, "X.flt" becomes "X.SPB". "TemporaryFlight.fxml" would become
-                        // "TemporaryFlight..SPB".
-                        SaveMsfsFlight(fn, fn.Substring(0, fn.Length - 4) + ".SPB", "POSFLIGHT_" + dat.guid);
+                        // The SPB companion has the flight's name with the extension .SPB, for
+                        // example "X.flt" becomes "X.SPB".
+                        SaveMsfsFlight(fn, Path.ChangeExtension(fn, ".SPB"), "POSFLIGHT_" + dat.guid);
    
                         if (WindowState != FormWindowState.Minimized)
                         {
@@ -523,7 +522,7 @@ namespace WhereAreMyAircraft
                     }
                     else
                     {
-                        SaveMsfsFlight(fn, fn.Substring(0, fn.Length - 4)+".SPB", "POSFLIGHT_"+dat.guid);
+                        SaveMsfsFlight(fn, Path.ChangeExtension(fn, ".SPB"), "POSFLIGHT_"+dat.guid);
 
                         if (!profile.isProcessRunning(Definitions.PROCNAME )){
                             try

@@ -1813,10 +1813,10 @@ namespace WhereAreMyAircraft {
 
             if (openFileDialog1.ShowDialog() == DialogResult.OK)
             {
-                minimizeTimer.Start();
                 FileInfo f = new FileInfo(openFileDialog1.FileName);
                 flightPlanPath = (f.FullName);
             }
+            minimizeTimer.Start();
         }
 
 

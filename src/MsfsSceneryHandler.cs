@@ -245,6 +245,8 @@ namespace WhereAreMyAircraft
             // The whole gate database is cleared before the new list is written.
             profile.gateinfo.ClearGateDatabase( );
             profile.gateinfo.BeginTransaction( );
+            icaos.Clear( );
+            airports.Clear( );
             airportNumber = 0;
             counter = 0;
             simconnect.RequestFacilitiesList( SIMCONNECT_FACILITY_LIST_TYPE.AIRPORT, DATA_REQUESTS.SCAN_SCENERY );
@@ -271,6 +273,10 @@ namespace WhereAreMyAircraft
             readTimer.Tick += ContinueTimer_Tick;
             profile.gateinfo.ClearGateDatabase( );
             profile.gateinfo.BeginTransaction( );
+            icaos.Clear( );
+            airports.Clear( );
+            airportNumber = 0;
+            requestedOpCode = OPCODE.ALL;
             counter = 0;
             simconnect.RequestFacilitiesList( SIMCONNECT_FACILITY_LIST_TYPE.AIRPORT, DATA_REQUESTS.SCAN_SCENERY );
             readTimer.Start( );
@@ -414,9 +420,10 @@ namespace WhereAreMyAircraft
                     // fractional.
                     r.length = Math.Round( ( double )rw.length ) * Definitions.MetersInFeet;
                     r.width = Math.Round( ( double )rw.width ) * Definitions.MetersInFeet;
-                    // Runway id is heading/10 rounded, without a leading zero: 273.4 gives "27"
-                    // and 93 gives "9". Math.Round rounds halves to even, so 45 gives "4".
-                    r.rwid = Math.Round( ( double )( rw.heading / 10.0f ) ).ToString( );
+                    // Runway id is heading/10 rounded, without a leading zero: 273.4 gives "27",
+                    // 93 gives "9" and 3 gives "36". Math.Round rounds halves to even, so 45
+                    // gives "4".
+                    r.rwid = ( ( ( int )Math.Round( ( double )( rw.heading / 10.0f ) ) + 35 ) % 36 + 1 ).ToString( );
                     profile.gateinfo.AddRunway( r );
                 }
             }

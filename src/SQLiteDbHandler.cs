@@ -18,7 +18,7 @@ namespace WhereAreMyAircraft
 		}
 
 		protected void ExectueNonQuery(string sql) {
-			SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
+			using SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
 			command.ExecuteNonQuery();
 		}
 

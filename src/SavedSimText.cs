@@ -42,7 +42,7 @@ namespace WhereAreMyAircraft
 		public SavedSimText(string filename) {
 			// The text format is read and written as ISO-8859-1 so characters above ASCII keep
 			// their byte values.
-			StreamReader sr = new StreamReader(filename, System.Text.Encoding.GetEncoding("ISO-8859-1"), true);
+			using StreamReader sr = new StreamReader(filename, System.Text.Encoding.GetEncoding("ISO-8859-1"), true);
 			fileName = filename;
 			string line;
 
@@ -159,6 +159,9 @@ namespace WhereAreMyAircraft
 		public void ResetATC() {
 
 			List<string> lines = new List<string>();
+			// With an EFIS section the empty ATC managers come from noAtcAircraft, so the file's own
+			// ATC manager sections are dropped and not written a second time.
+			bool efis = body.Any(l => l.StartsWith("[EFIS]"));
 			int count = 0;
 			while(count < body.Count) {
 				string line = body[count];
@@ -204,9 +207,11 @@ namespace WhereAreMyAircraft
 					while(!(line = body[count]).StartsWith("[")) {
 						count++;
 					}
-					lines.Add("[ATC_AgentManager]");
-					lines.Add("NumberofAgents=0");
-					lines.Add("");
+					if(!efis) {
+						lines.Add("[ATC_AgentManager]");
+						lines.Add("NumberofAgents=0");
+						lines.Add("");
+					}
 					add = false;
 				}
 				if(line.StartsWith("[ATC_AircraftManager")) {
@@ -214,9 +219,11 @@ namespace WhereAreMyAircraft
 					while(!(line = body[count]).StartsWith("[")) {
 						count++;
 					}
-					lines.Add("[ATC_AircraftManager]");
-					lines.Add("NumberofAircraft=0");
-					lines.Add("");
+					if(!efis) {
+						lines.Add("[ATC_AircraftManager]");
+						lines.Add("NumberofAircraft=0");
+						lines.Add("");
+					}
 					add = false;
 				}
 				if(line.StartsWith("[ATC_MessageSystem")) {
@@ -224,9 +231,11 @@ namespace WhereAreMyAircraft
 					while(!(line = body[count]).StartsWith("[")) {
 						count++;
 					}
-					lines.Add("[ATC_MessageSystem]");
-					lines.Add("FrequencyNodes=0");
-					lines.Add("");
+					if(!efis) {
+						lines.Add("[ATC_MessageSystem]");
+						lines.Add("FrequencyNodes=0");
+						lines.Add("");
+					}
 					add = false;
 				}
 
@@ -252,7 +261,7 @@ namespace WhereAreMyAircraft
 
 			// The old file is removed before the rewrite.
 			File.Delete(fileName);
-			StreamWriter sw = new StreamWriter(fileName,false,System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			using StreamWriter sw = new StreamWriter(fileName,false,System.Text.Encoding.GetEncoding("ISO-8859-1"));
 			foreach(string s in lines)
 				sw.WriteLine(s);
 			sw.Close();
@@ -264,6 +273,9 @@ namespace WhereAreMyAircraft
 		/// </summary>
 		public void ResetAll() {
 			List<string> lines = new List<string>();
+			// With an EFIS section the empty ATC managers come from noAtcAircraft, so the file's own
+			// ATC manager sections are dropped and not written a second time.
+			bool efis = body.Any(l => l.StartsWith("[EFIS]"));
 			int count = 0;
 			while(count < body.Count) {
 				string line = body[count];
@@ -303,9 +315,11 @@ namespace WhereAreMyAircraft
 					while(!(line = body[count]).StartsWith("[")) {
 						count++;
 					}
-					lines.Add("[ATC_AgentManager]");
-					lines.Add("NumberofAgents=0");
-					lines.Add("");
+					if(!efis) {
+						lines.Add("[ATC_AgentManager]");
+						lines.Add("NumberofAgents=0");
+						lines.Add("");
+					}
 					add = false;
 				}
 				if(line.StartsWith("[ATC_AircraftManager")) {
@@ -313,9 +327,11 @@ namespace WhereAreMyAircraft
 					while(!(line = body[count]).StartsWith("[")) {
 						count++;
 					}
-					lines.Add("[ATC_AircraftManager]");
-					lines.Add("NumberofAircraft=0");
-					lines.Add("");
+					if(!efis) {
+						lines.Add("[ATC_AircraftManager]");
+						lines.Add("NumberofAircraft=0");
+						lines.Add("");
+					}
 					add = false;
 				}
 				if(line.StartsWith("[ATC_MessageSystem")) {
@@ -323,9 +339,11 @@ namespace WhereAreMyAircraft
 					while(!(line = body[count]).StartsWith("[")) {
 						count++;
 					}
-					lines.Add("[ATC_MessageSystem]");
-					lines.Add("FrequencyNodes=0");
-					lines.Add("");
+					if(!efis) {
+						lines.Add("[ATC_MessageSystem]");
+						lines.Add("FrequencyNodes=0");
+						lines.Add("");
+					}
 					add = false;
 				}
 
@@ -348,7 +366,7 @@ namespace WhereAreMyAircraft
 			}
 
 			File.Delete(fileName);
-			StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			using StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
 			foreach(string s in lines)
 				sw.WriteLine(s);
 			sw.Close();
@@ -358,7 +376,7 @@ namespace WhereAreMyAircraft
 		/// Rewrites the file from the loaded body, replacing every sim= line with the new title.
 		/// </summary>
 		public void SetNewModel(string title) {
-			StreamWriter sw = new StreamWriter(fileName,false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			using StreamWriter sw = new StreamWriter(fileName,false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
 			foreach(string line in body) {
 				if(line.ToLower().Trim().StartsWith("sim=")) {
 					sw.WriteLine("Sim=" + title);
@@ -375,7 +393,7 @@ namespace WhereAreMyAircraft
 		/// ground.
 		/// </summary>
 		public void SetNewPosition(GeoLocation loc) {
-			StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			using StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
 			foreach(string line in body) {
 				if(line.ToLower().Trim().StartsWith("Latitude=".ToLower())) {
 					sw.WriteLine("Latitude=" + Definitions.Instance.GetLatStr(loc.Latitude));
@@ -409,7 +427,7 @@ namespace WhereAreMyAircraft
 			int hours = (timestamp / 60) / 60;
 			int minutes = (timestamp - (hours * 60 * 60)) / 60;
 			int seconds = timestamp - (hours * 60 * 60) - (minutes * 60);
-			StreamWriter sw = new StreamWriter(fileName, false,System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			using StreamWriter sw = new StreamWriter(fileName, false,System.Text.Encoding.GetEncoding("ISO-8859-1"));
 			foreach(string line in body) {
 				if(line.ToLower().Trim().StartsWith("Year=".ToLower())) {
 					sw.WriteLine("Year=" + year);

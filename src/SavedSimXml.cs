@@ -32,20 +32,22 @@ namespace WhereAreMyAircraft
 			fileName = filename;
 
 			int count = 0;
-			// Tries the load five times with a 250 ms pause after each failure, about 1.25 s in
-			// all, since the simulator may still be writing the file.
+			// Tries the load up to five times with a 250 ms pause after each failure, about 1.25 s
+			// in all, since the simulator may still be writing the file.
 			while(count<5) {
 				count++;
 				try {
 					using(FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-						using(StreamReader sr = new StreamReader(filename, System.Text.Encoding.UTF8, true)) {
+						using(StreamReader sr = new StreamReader(fs, System.Text.Encoding.UTF8, true)) {
 							fltdoc = new XmlDocument();
 							fltdoc.XmlResolver = null;
 							fltdoc.Load(sr);
 						}
 					}
+					break;
 				}
 				catch {
+					fltdoc = null;
 					Thread.Sleep(250);
 				}
 			}
@@ -171,7 +173,7 @@ namespace WhereAreMyAircraft
 				}
 			}
 
-			StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.UTF8);
+			using StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.UTF8);
 			fltdoc.Save(sw);
 			sw.Close();
 		}
@@ -198,7 +200,7 @@ namespace WhereAreMyAircraft
 				}
 			}
 
-			StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.UTF8);
+			using StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.UTF8);
 			fltdoc.Save(sw);
 			sw.Close();
 		}
@@ -240,7 +242,7 @@ namespace WhereAreMyAircraft
 				}
 			}
 
-			StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.UTF8);
+			using StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.UTF8);
 			fltdoc.Save(sw);
 			sw.Close();
 		}
@@ -281,7 +283,7 @@ namespace WhereAreMyAircraft
 				}
 			}
 
-			StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.UTF8);
+			using StreamWriter sw = new StreamWriter(fileName, false, System.Text.Encoding.UTF8);
 			fltdoc.Save(sw);
 			sw.Close();
 		}

@@ -55,5 +55,9 @@ namespace WhereAreMyAircraft {
         public bool Equals(StaticAircraft other) {  // so we can use linq distinct
             return guid.Equals(other.guid);
         }
+
+        public override int GetHashCode() {
+            return guid.GetHashCode();
+        }
     }
 }

@@ -64,5 +64,9 @@ namespace WhereAreMyAircraft {
         public bool Equals(StaticObject other) {  // so we can use linq distinct
             return guid.Equals(other.guid);
         }
+
+        public override int GetHashCode() {
+            return guid.GetHashCode();
+        }
     }
 }

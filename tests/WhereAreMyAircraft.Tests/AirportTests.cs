@@ -167,13 +167,25 @@ LOCAL TIME = 43200
             MsfsSceneryHandler h = new MsfsSceneryHandler();
             h.StartupComplete += (s, e) => h.UpdateAirportData(new AirportInformation { icao = "LSZH", latitude = 47.4582, longitude = 8.5481 });
             bool done = false;
-            h.SceneryScanned += icao => { done = true; h.StopScanning(); };
+            h.SceneryScanned += icao => done = true;
             h.Show();
             Assert.True(TestEnv.Pump(() => done, 5000));
 
             Assert.Equal(new[] { "LSGG|9", "LSZH|14" }, Rows("SELECT icao, rwid FROM runways ORDER BY icao"));
             Assert.Equal(new[] { "LSGG|GATE 1 ", "LSGG|Helipad 1", "LSZH|DOCK 7 " }, Rows("SELECT airport, name FROM gates ORDER BY airport, name"));
             Assert.Equal(new[] { "LSGG", "LSZH" }, Rows("SELECT icao FROM airports ORDER BY icao"));
+
+            // the same handler lists the airports again, then scans them: LSZH is known from the update
+            bool listed = false;
+            h.AirportsCollcted += (s, e) => listed = true;
+            h.GetAllAirports();
+            Assert.True(TestEnv.Pump(() => listed, 5000));
+            done = false;
+            h.ScanScenery();
+            Assert.True(TestEnv.Pump(() => done, 5000));
+            h.StopScanning();
+            Assert.Equal(new[] { "LSZH|14" }, Rows("SELECT icao, rwid FROM runways ORDER BY icao"));
+            Assert.Equal(new[] { "LSZH|DOCK 7 " }, Rows("SELECT airport, name FROM gates ORDER BY airport, name"));
         }
     }
 }

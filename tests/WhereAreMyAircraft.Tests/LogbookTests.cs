@@ -171,7 +171,7 @@ namespace WhereAreMyAircraft.Tests
             LogEntry e = new LogEntry { guid = "G2", aircraft = "Cessna 172 Skyhawk", durationsim = 35000, fuelburn = 340 };
             e.departure = new LogSet(0, 47.4582, 8.5481, 1417, DateTime.Now.AddHours(-1));
             e.arrival = new LogSet(1, 47, 8, 3000, DateTime.Now) { location = "" };
-            for (int i = 0; i < 4; i++) e.route.Add(new LogSet(i, 47, 8, 3000, DateTime.Now));
+            for (int i = 0; i < 3; i++) e.route.Add(new LogSet(i, 47, 8, 3000, DateTime.Now));
             Assert.Equal(1, MainDialog.Instance.ResumeLog(e));
 
             Connect();
@@ -181,11 +181,12 @@ namespace WhereAreMyAircraft.Tests
             Assert.Equal(0, d.ResumeLog(e));
             Assert.Same(e, Current);
             Assert.Null(e.arrival);
-            Assert.Equal(3, e.route.Count);
-            Assert.Equal(4, e.setIDs);
+            // ids 0, 1, 2: the last point goes, new points go on after the highest id
+            Assert.Equal(2, e.route.Count);
+            Assert.Equal(3, e.setIDs);
             Assert.Same(Res("led_circle_green_bright"), Led);
-            Assert.True(TestEnv.Pump(() => e.route.Count == 4));
-            Assert.Equal(4, e.route[3].id);
+            Assert.True(TestEnv.Pump(() => e.route.Count == 3));
+            Assert.Equal(3, e.route[2].id);
             Run(Land);
             Assert.True(TestEnv.Pump(() => e.arrival != null));
             LogEntry stored = Assert.Single(Definitions.Instance.logBook.GetEntries());

@@ -62,6 +62,12 @@ namespace WhereAreMyAircraft.Tests
             Assert.NotEqual(FormWindowState.Minimized, d.WindowState);
             TestEnv.Click(d, "minimizeTimer_Tick");
             Assert.Equal(FormWindowState.Minimized, d.WindowState);
+            // a cancelled flight plan dialog lets the countdown go on
+            Timer cancel = new Timer { Interval = 100, Enabled = true };
+            cancel.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != d).ToList()) f.Close(); };
+            TestEnv.Click(d, "buttonFlightPlan_Click");
+            cancel.Dispose();
+            Assert.True(minimize.Enabled);
 
             // autostart: the simulator quits, the program shuts down after it
             StandIn.Run("quit");

@@ -172,6 +172,15 @@ namespace WhereAreMyAircraft.Tests
                 string.Join(" ", File.ReadAllLines(pos.flightFile).SkipWhile(l => l != "[DateTimeSeason]").Skip(1)));
             Assert.Equal(8.5 * 3600, User.Num("LOCAL TIME"));
             Assert.Equal(359, User.Num("LOCAL DAY OF YEAR"));
+
+            // an XML flight takes the time; one that can't be read is left as it is
+            string xml = Path.Combine(dir, "flight.fxml"), half = "<SimBase.Document><Flight.Sections><Section Name=\"DateTimeSeason\">";
+            File.WriteAllText(xml, half + "<Property Name=\"Hours\" Value=\"1\"/></Section></Flight.Sections></SimBase.Document>");
+            new SavedSimXml(xml).SetNewTime(2024, 359, 8 * 3600);
+            Assert.Contains("Name=\"Hours\" Value=\"8\"", File.ReadAllText(xml));
+            File.WriteAllText(xml, half);
+            Assert.ThrowsAny<Exception>(() => new SavedSimXml(xml).SetNewTime(2024, 359, 8 * 3600));
+            Assert.Equal(half, File.ReadAllText(xml));
         }
 
         [Fact]
