@@ -17,8 +17,8 @@ namespace WhereAreMyAircraft
 			m_dbConnection = dbConnection;
 		}
 
-		protected void ExectueNonQuery(string sql) {
-			using SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
+		protected void ExectueNonQuery(string sql, params object[] values) {
+			using SQLiteCommand command = Command(sql, values);
 			command.ExecuteNonQuery();
 		}
 

@@ -22,20 +22,20 @@ namespace WhereAreMyAircraft.Database
 
         public void AddAirport(AirportInformation ap)
         {
-            Command("INSERT OR REPLACE INTO airports (icao, latitude, longitude) VALUES (@p0, @p1, @p2)",
-                ap.icao, ap.latitude, ap.longitude).ExecuteNonQuery();
+            ExectueNonQuery("INSERT OR REPLACE INTO airports (icao, latitude, longitude) VALUES (@p0, @p1, @p2)",
+                ap.icao, ap.latitude, ap.longitude);
         }
 
         public void AddRunway(RunwayInformation r)
         {
-            Command("INSERT INTO runways (icao, rwid, latitude, longitude, altitude, heading, length, width) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
-                r.icao, r.rwid, r.latitude, r.longitude, r.altitude, r.heading, r.length, r.width).ExecuteNonQuery();
+            ExectueNonQuery("INSERT INTO runways (icao, rwid, latitude, longitude, altitude, heading, length, width) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
+                r.icao, r.rwid, r.latitude, r.longitude, r.altitude, r.heading, r.length, r.width);
         }
 
         public void AddGate(GateInformation g)
         {
-            Command("INSERT OR REPLACE INTO gates (guid, airport, name, latitude, longitude, heading) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
-                g.guid, g.airport, g.name, g.latitude, g.longitude, g.heading).ExecuteNonQuery();
+            ExectueNonQuery("INSERT OR REPLACE INTO gates (guid, airport, name, latitude, longitude, heading) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                g.guid, g.airport, g.name, g.latitude, g.longitude, g.heading);
             if (g.airport != null) gateCache.Remove(g.airport);
         }
 
@@ -44,8 +44,8 @@ namespace WhereAreMyAircraft.Database
         /// </summary>
         public void ClearAirportData(string icao)
         {
-            Command("DELETE FROM runways WHERE icao = @p0", icao).ExecuteNonQuery();
-            Command("DELETE FROM gates WHERE airport = @p0", icao).ExecuteNonQuery();
+            ExectueNonQuery("DELETE FROM runways WHERE icao = @p0", icao);
+            ExectueNonQuery("DELETE FROM gates WHERE airport = @p0", icao);
             if (icao != null) gateCache.Remove(icao);
         }
 
@@ -65,8 +65,9 @@ namespace WhereAreMyAircraft.Database
         {
             List<KeyValuePair<double, AirportInformation>> found = new List<KeyValuePair<double, AirportInformation>>();
             double band = maxDistanceNm / 60.0;
-            using (SQLiteDataReader reader = Command("SELECT icao, latitude, longitude FROM airports WHERE latitude BETWEEN @p0 AND @p1",
-                loc.Latitude - band, loc.Latitude + band).ExecuteReader())
+            using (SQLiteCommand command = Command("SELECT icao, latitude, longitude FROM airports WHERE latitude BETWEEN @p0 AND @p1",
+                loc.Latitude - band, loc.Latitude + band))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -96,7 +97,8 @@ namespace WhereAreMyAircraft.Database
             if (gateCache.TryGetValue(icao, out gates)) return gates;
 
             gates = new List<GateInformation>();
-            using (SQLiteDataReader reader = Command("SELECT guid, airport, name, latitude, longitude, heading FROM gates WHERE airport = @p0", icao).ExecuteReader())
+            using (SQLiteCommand command = Command("SELECT guid, airport, name, latitude, longitude, heading FROM gates WHERE airport = @p0", icao))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -119,7 +121,8 @@ namespace WhereAreMyAircraft.Database
         /// </summary>
         public AirportInformation GetAirport(string icao)
         {
-            using (SQLiteDataReader reader = Command("SELECT latitude, longitude FROM airports WHERE icao = @p0", icao).ExecuteReader())
+            using (SQLiteCommand command = Command("SELECT latitude, longitude FROM airports WHERE icao = @p0", icao))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
                 if (!reader.Read()) return null;
                 return new AirportInformation { icao = icao, latitude = Convert.ToDouble(reader["latitude"]), longitude = Convert.ToDouble(reader["longitude"]) };

@@ -27,9 +27,9 @@ namespace WhereAreMyAircraft.Logbook
         {
             bool ownTransaction = !TransactionActive();
             if (ownTransaction) BeginTransaction();
-            Command("INSERT OR REPLACE INTO logentries (guid, aircraft, durationsim, fuelburn, payload, maxaltdiff, landingrate) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
-                e.guid, e.aircraft, e.durationsim, e.fuelburn, e.payload, e.maxAltDiff, e.landingRate).ExecuteNonQuery();
-            Command("DELETE FROM logpoints WHERE entry = @p0", e.guid).ExecuteNonQuery();
+            ExectueNonQuery("INSERT OR REPLACE INTO logentries (guid, aircraft, durationsim, fuelburn, payload, maxaltdiff, landingrate) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
+                e.guid, e.aircraft, e.durationsim, e.fuelburn, e.payload, e.maxAltDiff, e.landingRate);
+            ExectueNonQuery("DELETE FROM logpoints WHERE entry = @p0", e.guid);
             AddPoint(e.guid, 0, e.departure);
             AddPoint(e.guid, 1, e.arrival);
             foreach (LogSet point in e.route)
@@ -42,8 +42,8 @@ namespace WhereAreMyAircraft.Logbook
         private void AddPoint(string entry, int kind, LogSet s)
         {
             if (s == null) return;
-            Command("INSERT INTO logpoints (entry, kind, id, latitude, longitude, altitude, heading, timestamp, location) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)",
-                entry, kind, s.id, s.latitude, s.longitude, s.altitude, s.heading, s.timestamp.ToString(TimeFormat, CultureInfo.InvariantCulture), s.location).ExecuteNonQuery();
+            ExectueNonQuery("INSERT INTO logpoints (entry, kind, id, latitude, longitude, altitude, heading, timestamp, location) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)",
+                entry, kind, s.id, s.latitude, s.longitude, s.altitude, s.heading, s.timestamp.ToString(TimeFormat, CultureInfo.InvariantCulture), s.location);
         }
 
         /// <summary>
@@ -51,15 +51,16 @@ namespace WhereAreMyAircraft.Logbook
         /// </summary>
         public void AddScreenshot(LogEntry e, ScreenShot s)
         {
-            Command("INSERT INTO screenshots (entry, latitude, longitude, altitude, timestamp, path) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
-                e.guid, s.latitude, s.longitude, s.altitude, s.timestamp.ToString(TimeFormat, CultureInfo.InvariantCulture), s.jpgPath).ExecuteNonQuery();
+            ExectueNonQuery("INSERT INTO screenshots (entry, latitude, longitude, altitude, timestamp, path) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                e.guid, s.latitude, s.longitude, s.altitude, s.timestamp.ToString(TimeFormat, CultureInfo.InvariantCulture), s.jpgPath);
         }
 
         public List<LogEntry> GetEntries()
         {
             List<LogEntry> entries = new List<LogEntry>();
             Dictionary<string, LogEntry> byGuid = new Dictionary<string, LogEntry>();
-            using (SQLiteDataReader reader = Command("SELECT * FROM logentries ORDER BY rowid").ExecuteReader())
+            using (SQLiteCommand command = Command("SELECT * FROM logentries ORDER BY rowid"))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -75,7 +76,8 @@ namespace WhereAreMyAircraft.Logbook
                     byGuid[e.guid] = e;
                 }
             }
-            using (SQLiteDataReader reader = Command("SELECT * FROM logpoints ORDER BY rowid").ExecuteReader())
+            using (SQLiteCommand command = Command("SELECT * FROM logpoints ORDER BY rowid"))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -97,7 +99,8 @@ namespace WhereAreMyAircraft.Logbook
         public List<ScreenShot> GetScreenShots(string entryGuid)
         {
             List<ScreenShot> shots = new List<ScreenShot>();
-            using (SQLiteDataReader reader = Command("SELECT * FROM screenshots WHERE entry = @p0 ORDER BY rowid", entryGuid).ExecuteReader())
+            using (SQLiteCommand command = Command("SELECT * FROM screenshots WHERE entry = @p0 ORDER BY rowid", entryGuid))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -129,7 +132,8 @@ namespace WhereAreMyAircraft.Logbook
         /// </summary>
         private string GetWrongPath(string sql, string currentDocumentsPath)
         {
-            using (SQLiteDataReader reader = Command(sql).ExecuteReader())
+            using (SQLiteCommand command = Command(sql))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -149,8 +153,8 @@ namespace WhereAreMyAircraft.Logbook
         /// </summary>
         public void MigratePaths(string oldPath, string newPath)
         {
-            Command("UPDATE logentries SET recording = @p1 || substr(recording, length(@p0) + 1) WHERE substr(recording, 1, length(@p0)) = @p0", oldPath, newPath).ExecuteNonQuery();
-            Command("UPDATE screenshots SET path = @p1 || substr(path, length(@p0) + 1) WHERE substr(path, 1, length(@p0)) = @p0", oldPath, newPath).ExecuteNonQuery();
+            ExectueNonQuery("UPDATE logentries SET recording = @p1 || substr(recording, length(@p0) + 1) WHERE substr(recording, 1, length(@p0)) = @p0", oldPath, newPath);
+            ExectueNonQuery("UPDATE screenshots SET path = @p1 || substr(path, length(@p0) + 1) WHERE substr(path, 1, length(@p0)) = @p0", oldPath, newPath);
         }
     }
 }
