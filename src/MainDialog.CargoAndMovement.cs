@@ -231,11 +231,11 @@ namespace WhereAreMyAircraft
             // Update the Weight and Balance Table
             foreach (uint id in payloadStations.Keys)
             {
-                for (uint i = 0; i < vna.vars.Length; i++)
+                for (uint i = 0; i < payloadWeights.vars.Length; i++)
                 {
-                    if (vna.vars[i].id == id)
+                    if (payloadWeights.vars[i].id == id)
                     {
-                        vna.vars[i].weight = payloadStations[id].currentStationWeight;
+                        payloadWeights.vars[i].weight = payloadStations[id].currentStationWeight;
                     }
                 }
                 if (payloadStations[id].attachedItems != null)
@@ -245,9 +245,9 @@ namespace WhereAreMyAircraft
                     foreach (InventoryItem ii in payloadStations[id].attachedItems) profile.AddSimoWeight(ii.simObjectTitle, ii.weight);
                 }
             }
-            // Pushes the whole tagged table to the user aircraft, so vna must already hold every
+            // Pushes the whole tagged table to the user aircraft, so payloadWeights must already hold every
             // station's weight.
-            simconnect.SetDataOnSimObject(DEFINITIONS.PAYLOAD_WEIGHT_DATA, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_DATA_SET_FLAG.TAGGED, vna);
+            simconnect.SetDataOnSimObject(DEFINITIONS.PAYLOAD_WEIGHT_DATA, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_DATA_SET_FLAG.TAGGED, payloadWeights);
         }
 
         public void ResetWeight()
@@ -255,17 +255,17 @@ namespace WhereAreMyAircraft
             // Update the Default Weight and Balance Table
             foreach (uint id in payloadStations.Keys)
             {
-                for (uint i = 0; i < vna.vars.Length; i++)
+                for (uint i = 0; i < payloadWeights.vars.Length; i++)
                 {
-                    if (vna.vars[i].id == id)
+                    if (payloadWeights.vars[i].id == id)
                     {
                         // Only the simulator's weights are reset here. Per-title item weights are
                         // left untouched.
-                        vna.vars[i].weight = payloadStations[id].defaultStationWeight;
+                        payloadWeights.vars[i].weight = payloadStations[id].defaultStationWeight;
                     }
                 }
             }
-            simconnect.SetDataOnSimObject(DEFINITIONS.PAYLOAD_WEIGHT_DATA, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_DATA_SET_FLAG.TAGGED, vna);
+            simconnect.SetDataOnSimObject(DEFINITIONS.PAYLOAD_WEIGHT_DATA, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_DATA_SET_FLAG.TAGGED, payloadWeights);
         }
 
         public void StartJumpingObject(ObjectPosition opos)

@@ -399,9 +399,9 @@ namespace WhereAreMyAircraft
                                 {
                                     if (unloadedItemGuid.Equals(objpos.guid))
                                     {
-                                        if (userSus.onGround == 0)
+                                        if (userData.onGround == 0)
                                         {
-                                            startParams.Altitude = userSus.altitude;
+                                            startParams.Altitude = userData.altitude;
                                             startParams.OnGround = 0;
                                         }
                                     }
@@ -729,7 +729,7 @@ namespace WhereAreMyAircraft
             }
         }
 
-        private void label1_Click(object sender, EventArgs e)
+        private void lblClose_Click(object sender, EventArgs e)
         {
             minimizeTimeout = 0;
             shutdownTimeout = -1;

@@ -104,7 +104,7 @@ namespace WhereAreMyAircraft
             lblClose.Location = new Point(532, 9);
             lblClose.Name = "lblClose";
             lblClose.Text = "X";
-            lblClose.Click += label1_Click;
+            lblClose.Click += lblClose_Click;
             // pnlMain
             pnlMain.Controls.Add(groupBox1);
             pnlMain.Controls.Add(groupBox2);

@@ -124,11 +124,11 @@ namespace WhereAreMyAircraft {
 
                     #region static object removed
 
-                    foreach (StaticObject aircraft in staticObjects.Values) {
-                        if (aircraft.objectId != recEvent.dwData) continue;
-                        aircraft.objectId = Definitions.createId;
-                        staticObjects.Remove(aircraft.guid);
-                        failedObjects.Add(aircraft.guid);
+                    foreach (StaticObject staticObject in staticObjects.Values) {
+                        if (staticObject.objectId != recEvent.dwData) continue;
+                        staticObject.objectId = Definitions.createId;
+                        staticObjects.Remove(staticObject.guid);
+                        failedObjects.Add(staticObject.guid);
                         return;
                     }
 
@@ -150,9 +150,9 @@ namespace WhereAreMyAircraft {
                 switch ((DATA_REQUESTS)data.dwRequestID) {
                     case DATA_REQUESTS.GET_AI_POSITION_DATA:
                         lastAiUpdate = DateTime.Now;
-                        aisus = (aiPositionStruct)data.dwData[0];
+                        aiData = (aiPositionStruct)data.dwData[0];
                         // The user's own aircraft is skipped; only AI traffic is followed.
-                        if (aisus.isUserSim != 0) return;
+                        if (aiData.isUserSim != 0) return;
                         {
                             #region ai known? --> update else --> expand list
 
@@ -163,20 +163,20 @@ namespace WhereAreMyAircraft {
                                 // The altitude is reduced by the static CG-to-ground offset, so
                                 // the stored value is ground-referenced, as for a new aircraft
                                 // below.
-                                real.update(aisus.latitude, aisus.longitude, aisus.altitude - aisus.staticCgToGnd, aisus.heading, aisus.pitch, aisus.bank, aisus.trafficState);
+                                real.update(aiData.latitude, aiData.longitude, aiData.altitude - aiData.staticCgToGnd, aiData.heading, aiData.pitch, aiData.bank, aiData.trafficState);
                                 break;
                             }
                             if (!done) {
                                 string type = @"???";
                                 // The ATC model is preferred over the ATC type, and "???" is used
                                 // when both are null or empty.
-                                if (aisus.atcModel != null && aisus.atcModel.Length > 0) {
-                                    type = aisus.atcModel;
+                                if (aiData.atcModel != null && aiData.atcModel.Length > 0) {
+                                    type = aiData.atcModel;
                                 } else {
-                                    if (aisus.atcType != null && aisus.atcType.Length > 0)
-                                        type = aisus.atcType;
+                                    if (aiData.atcType != null && aiData.atcType.Length > 0)
+                                        type = aiData.atcType;
                                 }
-                                AiAircraft model = new AiAircraft(data.dwObjectID, aisus.title, aisus.atcId, type, aisus.atcAirline, aisus.flightNumber, aisus.trafficState, aisus.numberOfEngines, aisus.engineType, aisus.wingspan, new GeoLocation(aisus.latitude, aisus.longitude, aisus.altitude - aisus.staticCgToGnd));
+                                AiAircraft model = new AiAircraft(data.dwObjectID, aiData.title, aiData.atcId, type, aiData.atcAirline, aiData.flightNumber, aiData.trafficState, aiData.numberOfEngines, aiData.engineType, aiData.wingspan, new GeoLocation(aiData.latitude, aiData.longitude, aiData.altitude - aiData.staticCgToGnd));
                                 realAi.Add(model);
                             }
 
@@ -190,11 +190,11 @@ namespace WhereAreMyAircraft {
                                 // An arrived transfer is removed from the sim once it reports
                                 // sleep; one not yet arrived is marked arrived when it reports
                                 // landing. Either case ends handling for this update.
-                                if (aiTrans.arrived && aisus.trafficState.ToLower().Equals(@"sleep")) {
+                                if (aiTrans.arrived && aiData.trafficState.ToLower().Equals(@"sleep")) {
                                     simconnect.AIRemoveObject(data.dwObjectID, DATA_REQUESTS.GENERIC_REMOVE);
                                     return;
                                 }
-                                if (!aiTrans.arrived && aisus.trafficState.ToLower().Equals(@"landing")) {
+                                if (!aiTrans.arrived && aiData.trafficState.ToLower().Equals(@"landing")) {
                                     aiTrans.arrived = true;
                                     return;
                                 }
@@ -204,7 +204,7 @@ namespace WhereAreMyAircraft {
 
                             #region AI traffic conflicts
 
-                            GeoLocation otherAi = new GeoLocation(aisus.latitude, aisus.longitude);
+                            GeoLocation otherAi = new GeoLocation(aiData.latitude, aiData.longitude);
                             bool trafficConflict = false;
                             bool isStatic = false;
                             // This loop does two jobs: it finds whether the reporting object is
@@ -220,12 +220,12 @@ namespace WhereAreMyAircraft {
                                     break;
                                 }
                                 double dist = GeoCalc.distanceFeet(staticAi.location, otherAi);
-                                if (dist < ((aisus.wingspan * 0.5) + staticAi.location.Wingspan))
+                                if (dist < ((aiData.wingspan * 0.5) + staticAi.location.Wingspan))
                                     trafficConflict = true;
                             }
                             if (!isStatic) {
-                                foreach (StaticObject staticAi in staticObjects.Values) {
-                                    if (staticAi.objectId == data.dwObjectID) {
+                                foreach (StaticObject staticObject in staticObjects.Values) {
+                                    if (staticObject.objectId == data.dwObjectID) {
                                         isStatic = true;
                                         trafficConflict = false;
                                         break;

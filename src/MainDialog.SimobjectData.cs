@@ -255,25 +255,25 @@ namespace WhereAreMyAircraft
                         // and no log label for this tick.
                         if (SimPaused) return; /* ignore while simulator is paused */
                         methodName = "MOVEMENT_DATA_LOOP";
-                        acPositionStruct slucData = (acPositionStruct)data.dwData[0];
+                        acPositionStruct movementData = (acPositionStruct)data.dwData[0];
 
                         if (userPosition == null)
                         {
-                            userPosition = new GeoLocation(slucData.latitude, slucData.longitude);
+                            userPosition = new GeoLocation(movementData.latitude, movementData.longitude);
                         }
 
-                        userPosition.Title = slucData.title != null ? slucData.title : "";
-                        userPosition.Latitude = slucData.latitude;
-                        userPosition.Longitude = slucData.longitude;
-                        userPosition.Altitude = slucData.altitude;
-                        userPosition.Pitch = slucData.pitch;
-                        userPosition.Bank = slucData.bank;
-                        userPosition.Heading = slucData.heading;
-                        userPosition.Speed = slucData.longinalSpeed;
-                        userPosition.Wingspan = slucData.wingspan * 0.5;
-                        userPosition.OnGround = slucData.onGround;
-                        userPosition.NumberOfEngines = slucData.numberOfEngines;
-                        userPosition.EngineType = slucData.engineType;
+                        userPosition.Title = movementData.title != null ? movementData.title : "";
+                        userPosition.Latitude = movementData.latitude;
+                        userPosition.Longitude = movementData.longitude;
+                        userPosition.Altitude = movementData.altitude;
+                        userPosition.Pitch = movementData.pitch;
+                        userPosition.Bank = movementData.bank;
+                        userPosition.Heading = movementData.heading;
+                        userPosition.Speed = movementData.longinalSpeed;
+                        userPosition.Wingspan = movementData.wingspan * 0.5;
+                        userPosition.OnGround = movementData.onGround;
+                        userPosition.NumberOfEngines = movementData.numberOfEngines;
+                        userPosition.EngineType = movementData.engineType;
 
                         if (lockedObject != null && !lockedObject.shift) 
                         {
@@ -283,15 +283,15 @@ namespace WhereAreMyAircraft
                             GeoLocation loc = GeoCalc.FindPointAtDistanceFrom(userPosition, GeoCalc.RadiansToDegrees(userPosition.Heading), (20.0 / Definitions.NmInFeet));
                             lockedObject.location.Latitude = loc.Latitude;
                             lockedObject.location.Longitude = loc.Longitude;
-                            lockedObject.location.Heading = slucData.heading;
+                            lockedObject.location.Heading = movementData.heading;
 
                             setPositionStruct objectLoc;
                             objectLoc.latitude = loc.Latitude;
                             objectLoc.longitude = loc.Longitude;
-                            objectLoc.altitude = loc.Altitude + slucData.staticCgToGround;
+                            objectLoc.altitude = loc.Altitude + movementData.staticCgToGround;
                             objectLoc.pitch = 0;
                             objectLoc.bank = 0;
-                            objectLoc.heading = slucData.heading;
+                            objectLoc.heading = movementData.heading;
                             objectLoc.speed = 0;
                             simconnect.SetDataOnSimObject(DEFINITIONS.SET_POSITIONSTRUCT, lockedObject.objectId, 0, objectLoc);
                         }
@@ -370,11 +370,11 @@ namespace WhereAreMyAircraft
                         break;
 
                     case DATA_REQUESTS.GET_PAYLOAD_WEIGHTS:
-                        vna = (variablePayloadWeightDataStruct)data.dwData[0];
+                        payloadWeights = (variablePayloadWeightDataStruct)data.dwData[0];
                         for (uint i = 0; i < payloadStations.Count; i++)
                         {
-                            payloadStations[i].currentStationWeight = vna.vars[i].weight;
-                            payloadStations[i].defaultStationWeight = vna.vars[i].weight;
+                            payloadStations[i].currentStationWeight = payloadWeights.vars[i].weight;
+                            payloadStations[i].defaultStationWeight = payloadWeights.vars[i].weight;
                         }
 
                         if (currentPos != null && currentPos.inventory != null)
@@ -396,28 +396,28 @@ namespace WhereAreMyAircraft
                     case DATA_REQUESTS.USER_DATA_LOOP:
                         if (SimLoading || SimPaused || !SimulationRunning) return;
                         methodName = "USER_DATA_LOOP";
-                        userSus = (acPositionStruct)data.dwData[0];
+                        userData = (acPositionStruct)data.dwData[0];
                         bool initUserPos = false;
 
                         if (userPosition == null)
                         {
-                            userPosition = new GeoLocation(userSus.latitude, userSus.longitude);
+                            userPosition = new GeoLocation(userData.latitude, userData.longitude);
                             initUserPos = true;
                         }
 
-                        userPosition.Title = userSus.title != null ? userSus.title : "";
-                        userPosition.Latitude = userSus.latitude;
-                        userPosition.Longitude = userSus.longitude;
-                        userPosition.Altitude = userSus.altitude;
-                        userPosition.Pitch = userSus.pitch;
-                        userPosition.Bank = userSus.bank;
-                        userPosition.Heading = userSus.heading;
-                        userPosition.Speed = userSus.longinalSpeed;
-                        userPosition.Wingspan = userSus.wingspan * 0.5;
-                        userPosition.Name = userSus.nextWP;
-                        userPosition.CruiseSpeed = userSus.estimatedCruiseSpeed;
-                        userPosition.NumberOfEngines = userSus.numberOfEngines;
-                        userPosition.EngineType = userSus.engineType;
+                        userPosition.Title = userData.title != null ? userData.title : "";
+                        userPosition.Latitude = userData.latitude;
+                        userPosition.Longitude = userData.longitude;
+                        userPosition.Altitude = userData.altitude;
+                        userPosition.Pitch = userData.pitch;
+                        userPosition.Bank = userData.bank;
+                        userPosition.Heading = userData.heading;
+                        userPosition.Speed = userData.longinalSpeed;
+                        userPosition.Wingspan = userData.wingspan * 0.5;
+                        userPosition.Name = userData.nextWP;
+                        userPosition.CruiseSpeed = userData.estimatedCruiseSpeed;
+                        userPosition.NumberOfEngines = userData.numberOfEngines;
+                        userPosition.EngineType = userData.engineType;
 
                         if (CombustionRestored)
                         {
@@ -432,22 +432,22 @@ namespace WhereAreMyAircraft
                         // keeps the pre-creation engine state for restoring afterwards.
                         if (createObjectsFIFO.Count == 0 && createAiFIFO.Count == 0 && initTransferList.Count == 0)
                         {
-                            restoreElevator.elevatorPosition = userSus.elevatorPosition;
+                            restoreElevator.elevatorPosition = userData.elevatorPosition;
 
-                            restoreCombustion.throttle_1 = userSus.throttle_1;
-                            restoreCombustion.throttle_2 = userSus.throttle_2;
-                            restoreCombustion.throttle_3 = userSus.throttle_3;
-                            restoreCombustion.throttle_4 = userSus.throttle_4;
+                            restoreCombustion.throttle_1 = userData.throttle_1;
+                            restoreCombustion.throttle_2 = userData.throttle_2;
+                            restoreCombustion.throttle_3 = userData.throttle_3;
+                            restoreCombustion.throttle_4 = userData.throttle_4;
 
-                            restoreCombustion.mixture_1 = userSus.mixture_1;
-                            restoreCombustion.mixture_2 = userSus.mixture_2;
-                            restoreCombustion.mixture_3 = userSus.mixture_3;
-                            restoreCombustion.mixture_4 = userSus.mixture_4;
+                            restoreCombustion.mixture_1 = userData.mixture_1;
+                            restoreCombustion.mixture_2 = userData.mixture_2;
+                            restoreCombustion.mixture_3 = userData.mixture_3;
+                            restoreCombustion.mixture_4 = userData.mixture_4;
 
-                            restoreCombustion.combustion_1 = userSus.combustion_1;
-                            restoreCombustion.combustion_2 = userSus.combustion_2;
-                            restoreCombustion.combustion_3 = userSus.combustion_3;
-                            restoreCombustion.combustion_4 = userSus.combustion_4;
+                            restoreCombustion.combustion_1 = userData.combustion_1;
+                            restoreCombustion.combustion_2 = userData.combustion_2;
+                            restoreCombustion.combustion_3 = userData.combustion_3;
+                            restoreCombustion.combustion_4 = userData.combustion_4;
                         }
 
                         if (!ibDestinations.Enabled)
@@ -502,9 +502,9 @@ namespace WhereAreMyAircraft
                             lastSimRate = newSimRate;
                         }
 
-                        if (!lastReportedSimRate.Equals(userSus.simulationRate))
+                        if (!lastReportedSimRate.Equals(userData.simulationRate))
                         {
-                            lastReportedSimRate = userSus.simulationRate;
+                            lastReportedSimRate = userData.simulationRate;
                             if (AccelerationActive && !newSimRate.Equals(lastReportedSimRate))
                             {
                                 lastSimRate = lastReportedSimRate;
@@ -606,12 +606,12 @@ namespace WhereAreMyAircraft
                                 {
                                     currentLogEntry = new Logbook.LogEntry();
                                     currentLogEntry.guid = Guid.NewGuid().ToString().ToUpper();
-                                    currentLogEntry.aircraft = userSus.title != null ? userSus.title : "";
+                                    currentLogEntry.aircraft = userData.title != null ? userData.title : "";
                                     videoRecArmed = false;
                                     touchdownRegistered = false;
                                     recording = false;
                                 }
-                                profile.AddScreenshotToLogbook(currentLogEntry, new Logbook.ScreenShot(userSus.latitude, userSus.longitude, userSus.altitude, DateTime.Now, newFileName));
+                                profile.AddScreenshotToLogbook(currentLogEntry, new Logbook.ScreenShot(userData.latitude, userData.longitude, userData.altitude, DateTime.Now, newFileName));
                                 // At most one screenshot is converted per tick, to bound the time
                                 // spent on the UI thread.
                                 break;
@@ -683,7 +683,7 @@ namespace WhereAreMyAircraft
                                 simconnect.Text(SIMCONNECT_TEXT_TYPE.PRINT_MAGENTA, 1, EVENTS.MESSAGE, "Time machine active");
                             }
                             // GPS WP CROSS TRK comes in metres; the profile's limits are nautical miles.
-                            double crosstrackDist = Math.Abs(userSus.crossTrackDist) / Definitions.NmInMeters;
+                            double crosstrackDist = Math.Abs(userData.crossTrackDist) / Definitions.NmInMeters;
                             double minDistance = 999999;
                             double myBearing = 0;
                             GeoLocation closestWaypoint = null;
@@ -700,7 +700,7 @@ namespace WhereAreMyAircraft
                             // deltaBearing is the absolute angle between the current heading and
                             // the bearing to the nearest waypoint. Under 90 degrees means that
                             // waypoint lies ahead.
-                            double deltaBearing = Math.Abs(Math.Round(GeoCalc.GetAngleBetween(GeoCalc.RadiansToDegrees(userSus.heading), myBearing), 2));
+                            double deltaBearing = Math.Abs(Math.Round(GeoCalc.GetAngleBetween(GeoCalc.RadiansToDegrees(userData.heading), myBearing), 2));
 
                             if (AccelerationActive)
                             {
@@ -744,12 +744,12 @@ namespace WhereAreMyAircraft
                             }
                         }
 
-                        if (profile.LogFlights && !playbackActive && (profile.database.defaultVehicle == null || !profile.database.defaultVehicle.title.Equals(userSus.title)))
+                        if (profile.LogFlights && !playbackActive && (profile.database.defaultVehicle == null || !profile.database.defaultVehicle.title.Equals(userData.title)))
                         {
                             // A takeoff is the transition from the previous tick's OnGround of 1
                             // to this tick's 0. It only works because userPosition.OnGround is
                             // updated near the end of the handler, after this comparison.
-                            if (userPosition.OnGround == 1 && userSus.onGround == 0 && !videoRecActive)
+                            if (userPosition.OnGround == 1 && userData.onGround == 0 && !videoRecActive)
                             {
                                 // An entry is reused when it has no arrival yet, so a touch-and-go
                                 // continues the same flight instead of starting a new one.
@@ -759,13 +759,13 @@ namespace WhereAreMyAircraft
                                     currentLogEntry.guid = Guid.NewGuid().ToString().ToUpper();
                                     recording = false;
                                 }
-                                currentLogEntry.aircraft = userSus.title != null ? userSus.title : "";
-                                currentLogEntry.departure = new Logbook.LogSet(0, userSus.latitude, userSus.longitude, userSus.altitude, System.DateTime.Now);
-                                currentLogEntry.durationsim = userSus.time;
-                                currentLogEntry.fuelburn = userSus.fuelTotalWeight;
+                                currentLogEntry.aircraft = userData.title != null ? userData.title : "";
+                                currentLogEntry.departure = new Logbook.LogSet(0, userData.latitude, userData.longitude, userData.altitude, System.DateTime.Now);
+                                currentLogEntry.durationsim = userData.time;
+                                currentLogEntry.fuelburn = userData.fuelTotalWeight;
                                 // Payload is derived as total minus empty minus fuel weight. For
                                 // example, 3000 − 2000 − 400 gives 600.
-                                currentLogEntry.payload = userSus.acTotalWeight - userSus.acEmptyWeight - userSus.fuelTotalWeight;
+                                currentLogEntry.payload = userData.acTotalWeight - userData.acEmptyWeight - userData.fuelTotalWeight;
                                 lastRouteUpdate = System.DateTime.Now;
                                 videoRecArmed = false;
                                 touchdownRegistered = false;
@@ -810,11 +810,11 @@ namespace WhereAreMyAircraft
                                         }
                                     }
                                 }
-                                if (userPosition.OnGround == 0 && userSus.onGround == 1)
+                                if (userPosition.OnGround == 0 && userData.onGround == 1)
                                 {
                                     // If the aircraft changed since departure, the landing is not
                                     // logged and a fresh entry without a departure replaces it.
-                                    if (currentLogEntry.aircraft == null || !currentLogEntry.aircraft.Equals(userSus.title != null ? userSus.title : ""))
+                                    if (currentLogEntry.aircraft == null || !currentLogEntry.aircraft.Equals(userData.title != null ? userData.title : ""))
                                     {
                                         currentLogEntry = new Logbook.LogEntry();
                                         currentLogEntry.guid = Guid.NewGuid().ToString().ToUpper();
@@ -831,7 +831,7 @@ namespace WhereAreMyAircraft
                                             // discard the entry.
                                             if (ts.TotalMinutes > profile.MinDuration && currentLogEntry.maxAltDiff > 10)
                                             {
-                                                currentLogEntry.arrival = new Logbook.LogSet(1, userSus.latitude, userSus.longitude, userSus.altitude, System.DateTime.Now);
+                                                currentLogEntry.arrival = new Logbook.LogSet(1, userData.latitude, userData.longitude, userData.altitude, System.DateTime.Now);
                                                 GeoLocation depPos = new GeoLocation(currentLogEntry.departure.latitude, currentLogEntry.departure.longitude);
                                                 GeoLocation arrPos = new GeoLocation(currentLogEntry.arrival.latitude, currentLogEntry.arrival.longitude);
                                                 touchdownRegistered = true;
@@ -845,7 +845,7 @@ namespace WhereAreMyAircraft
                                                     if (myAi != null) currentLogEntry.departure.location = myAi.icao;
                                                     myAi = profile.gateinfo.GetClosestAirport(arrPos, 5);
                                                     if (myAi != null) currentLogEntry.arrival.location = myAi.icao;
-                                                    currentLogEntry.AddLanding(userSus.time, userSus.fuelTotalWeight, myLastState);
+                                                    currentLogEntry.AddLanding(userData.time, userData.fuelTotalWeight, myLastState);
                                                     profile.AddEntryToLogbook(currentLogEntry);
                                                     if (!videoRecActive)
                                                     {
@@ -871,7 +871,7 @@ namespace WhereAreMyAircraft
                                     }
                                 }
 
-                                if (userSus.onGround == 0 && currentLogEntry.departure != null)
+                                if (userData.onGround == 0 && currentLogEntry.departure != null)
                                 {
                                     long ticks = System.DateTime.Now.Ticks - lastRouteUpdate.Ticks;
                                     TimeSpan lastUpdate = new TimeSpan(ticks);
@@ -880,23 +880,23 @@ namespace WhereAreMyAircraft
                                     if (lastUpdate.TotalSeconds > profile.WaypointSeconds)
                                     {
                                         lastRouteUpdate = System.DateTime.Now;
-                                        currentLogEntry.UpdateRoute(profile.LogRoutes, userSus.latitude, userSus.longitude, userSus.altitude, GeoCalc.RadiansToDegrees(userSus.heading));
+                                        currentLogEntry.UpdateRoute(profile.LogRoutes, userData.latitude, userData.longitude, userData.altitude, GeoCalc.RadiansToDegrees(userData.heading));
                                     }
                                 }
                             }
                         }
-                        myLastState.update(userSus);
+                        myLastState.update(userData);
                         // This must stay after the logbook block and before the next tick, so that
                         // it holds the previous on-ground state used for the takeoff and landing
                         // checks.
-                        userPosition.OnGround = userSus.onGround;
+                        userPosition.OnGround = userData.onGround;
                         // The sim menu is built on the first tick that created userPosition.
                         if (initUserPos) CreateSimMenu();
 
                         if (profile.Autosave)
                         {
                             // Check for handbrake on
-                            if (!userPosition.ParkingBrakeOn && userSus.parkingBrake == 1)
+                            if (!userPosition.ParkingBrakeOn && userData.parkingBrake == 1)
                             {
                                 /* Position changed from standing still to parked */
                                 if (profile.AddPositionToDataBase(userPosition))
@@ -910,7 +910,7 @@ namespace WhereAreMyAircraft
                             }
                         }
 
-                        if (userSus.parkingBrake == 1)
+                        if (userData.parkingBrake == 1)
                         {
                             /* Handbrake on */
                             userPosition.ParkingBrakeOn = true;
@@ -930,7 +930,7 @@ namespace WhereAreMyAircraft
 
                         // A sling in use starts a one-time query of every static object. The
                         // GET_SLUNG_DATA handler then picks the attached one.
-                        if (userSus.slingObjectOne > 0 || userSus.slingObjectTwo > 0 || userSus.slingObjectThree > 0 || userSus.slingObjectFour > 0)
+                        if (userData.slingObjectOne > 0 || userData.slingObjectTwo > 0 || userData.slingObjectThree > 0 || userData.slingObjectFour > 0)
                         {
                             if (slungObject == null)
                             {
@@ -948,7 +948,7 @@ namespace WhereAreMyAircraft
                         else
                         {
                             // The save button is only enabled while speed is at most 1.
-                            if (userSus.longinalSpeed > 1)
+                            if (userData.longinalSpeed > 1)
                             {
                                 /* User's aircraft is moving - disable "save position" button */
                                 if (this.buttonSave.Enabled) setSaveButton(false);
@@ -1161,9 +1161,9 @@ namespace WhereAreMyAircraft
                                     // Only the object just unloaded while airborne is spawned at
                                     // the user's altitude and in the air. The guid is cleared
                                     // after the first object checked, whether it matched or not.
-                                    if (unloadedItemGuid.Equals(iObjPos.guid) && (userSus.onGround == 0))
+                                    if (unloadedItemGuid.Equals(iObjPos.guid) && (userData.onGround == 0))
                                     {
-                                        idp.Altitude = userSus.altitude; /* currently unloaded object, use its actual altitude */
+                                        idp.Altitude = userData.altitude; /* currently unloaded object, use its actual altitude */
                                         idp.OnGround = 0;
                                     }
                                     unloadedItemGuid = null;
@@ -1189,14 +1189,14 @@ namespace WhereAreMyAircraft
                                     aiTransList.Remove(iTrans);
                                     break;
                                 }
-                                GeoLocation ggLoc = new GeoLocation(iTrans.fplan.dplat, iTrans.fplan.dplon);
-                                GeoLocation ggDest = new GeoLocation(iTrans.fplan.aplat, iTrans.fplan.aplon);
-                                double dstDest = GeoCalc.distanceFeet(userPosition, ggDest);
+                                GeoLocation departureLoc = new GeoLocation(iTrans.fplan.dplat, iTrans.fplan.dplon);
+                                GeoLocation arrivalLoc = new GeoLocation(iTrans.fplan.aplat, iTrans.fplan.aplon);
+                                double dstDest = GeoCalc.distanceFeet(userPosition, arrivalLoc);
 
                                 if (iTrans.departed && !iTrans.arrived && dstDest < (30 * Definitions.NmInFeet))
                                 {
                                     double progress = 0.0;
-                                    double totalDistance = (GeoCalc.distanceFeet(ggLoc, ggDest) / Definitions.NmInFeet);
+                                    double totalDistance = (GeoCalc.distanceFeet(departureLoc, arrivalLoc) / Definitions.NmInFeet);
                                     if (totalDistance > 0)
                                     {
                                         // An arriving shuttle is inserted 50 nautical miles before
@@ -1221,7 +1221,7 @@ namespace WhereAreMyAircraft
                                     return;
                                 }
 
-                                double dst = GeoCalc.distanceFeet(userPosition, ggLoc);
+                                double dst = GeoCalc.distanceFeet(userPosition, departureLoc);
                                 if (!iTrans.departed && dst < (30 * Definitions.NmInFeet))
                                 {
                                     iTrans.arrived = false;
@@ -1270,7 +1270,7 @@ namespace WhereAreMyAircraft
                                 {
                                     removeList.Add(iPos);
                                 }
-                                else if (iPos.title.Equals(userSus.title))
+                                else if (iPos.title.Equals(userData.title))
                                 {
                                     removeList.Add(iPos);
                                     if (iPos.type == DATABASE_POSITION_TYPE.LIVE)
@@ -1542,23 +1542,23 @@ namespace WhereAreMyAircraft
 
                     case DATA_REQUESTS.REQUEST_EXIT_OPEN:
                         methodName = "REQUEST_EXIT_OPEN";
-                        exitStruct exitOpenState3 = (exitStruct)data.dwData[0];
-                        if (exitOpenState3.exitOpen_0 == 0)
+                        exitStruct exitsBeforeOpen = (exitStruct)data.dwData[0];
+                        if (exitsBeforeOpen.exitOpen_0 == 0)
                         {
                             simconnect.TransmitClientEvent(data.dwObjectID, EVENTS.TOGGLE_AIRCRAFT_EXIT, 1, NOTIFICATION_GROUPS.GROUP1, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                         }
 
-                        if (exitOpenState3.exitOpen_1 == 0)
+                        if (exitsBeforeOpen.exitOpen_1 == 0)
                         {
                             simconnect.TransmitClientEvent(data.dwObjectID, EVENTS.TOGGLE_AIRCRAFT_EXIT, 2, NOTIFICATION_GROUPS.GROUP1, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                         }
 
-                        if (exitOpenState3.exitOpen_2 == 0)
+                        if (exitsBeforeOpen.exitOpen_2 == 0)
                         {
                             simconnect.TransmitClientEvent(data.dwObjectID, EVENTS.TOGGLE_AIRCRAFT_EXIT, 3, NOTIFICATION_GROUPS.GROUP1, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                         }
 
-                        if (exitOpenState3.exitOpen_3 == 0)
+                        if (exitsBeforeOpen.exitOpen_3 == 0)
                         {
                             simconnect.TransmitClientEvent(data.dwObjectID, EVENTS.TOGGLE_AIRCRAFT_EXIT, 4, NOTIFICATION_GROUPS.GROUP1, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                         }
@@ -1567,23 +1567,23 @@ namespace WhereAreMyAircraft
 
                     case DATA_REQUESTS.REQUEST_EXIT_CLOSE:
                         methodName = "REQUEST_EXIT_CLOSE";
-                        exitStruct exitOpenstate1 = (exitStruct)data.dwData[0];
-                        if (exitOpenstate1.exitOpen_0 > 0)
+                        exitStruct exitsBeforeClose = (exitStruct)data.dwData[0];
+                        if (exitsBeforeClose.exitOpen_0 > 0)
                         {
                             simconnect.TransmitClientEvent(data.dwObjectID, EVENTS.TOGGLE_AIRCRAFT_EXIT, 1, NOTIFICATION_GROUPS.GROUP1, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                         }
 
-                        if (exitOpenstate1.exitOpen_1 > 0)
+                        if (exitsBeforeClose.exitOpen_1 > 0)
                         {
                             simconnect.TransmitClientEvent(data.dwObjectID, EVENTS.TOGGLE_AIRCRAFT_EXIT, 2, NOTIFICATION_GROUPS.GROUP1, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                         }
 
-                        if (exitOpenstate1.exitOpen_2 > 0)
+                        if (exitsBeforeClose.exitOpen_2 > 0)
                         {
                             simconnect.TransmitClientEvent(data.dwObjectID, EVENTS.TOGGLE_AIRCRAFT_EXIT, 3, NOTIFICATION_GROUPS.GROUP1, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                         }
 
-                        if (exitOpenstate1.exitOpen_3 > 0)
+                        if (exitsBeforeClose.exitOpen_3 > 0)
                         {
                             simconnect.TransmitClientEvent(data.dwObjectID, EVENTS.TOGGLE_AIRCRAFT_EXIT, 4, NOTIFICATION_GROUPS.GROUP1, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                         }

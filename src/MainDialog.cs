@@ -228,7 +228,7 @@ namespace WhereAreMyAircraft {
         /// <summary>
         /// this will help to send the right move commands - key up/down after paused = off, buttons for move/rotate = shift
         /// </summary>
-        private acPositionStruct userSus;
+        private acPositionStruct userData;
         private menuStruct infoText;
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace WhereAreMyAircraft {
         /// </summary>
         public StaticObject lockedObject;
         private StaticObject slungObject;
-        private aiPositionStruct aisus;
+        private aiPositionStruct aiData;
         private int flightSaveRequests;
 
         /// <summary>
@@ -327,7 +327,7 @@ namespace WhereAreMyAircraft {
         private DateTime lastFlightAutosave = DateTime.Now;
         private List<string> autosavedFlights = new List<string>();
 
-        private variablePayloadWeightDataStruct vna;
+        private variablePayloadWeightDataStruct payloadWeights;
         private altitudeStruct initialAlt;
         private altitudeStruct currentAlt;
 
