@@ -232,8 +232,8 @@ namespace WhereAreMyAircraft
         /// </summary>
         private void SetUTCTimestamp()
         {
-            int iHours = (int)(simTime.time / 3600);
-            int iMinutes = (int)((simTime.time - (iHours * 3600)) / 60);
+            int iHours = simTime.time / 3600;
+            int iMinutes = (simTime.time - (iHours * 3600)) / 60;
 
             simconnect.TransmitClientEvent(SimConnect.SIMCONNECT_OBJECT_ID_USER, MainDialog.EVENTS.ZULU_YEAR_SET,
                 Convert.ToUInt32(simTime.year), MainDialog.NOTIFICATION_GROUPS.GROUP2, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
@@ -588,11 +588,8 @@ namespace WhereAreMyAircraft
 
                         // need to adjust title
                         List<string> lines = new List<string>();
-                        System.Text.Encoding enc = System.Text.Encoding.Default;
-
                         // The file is read and written as ISO-8859-1, so its bytes map one to one
-                        // to characters and non-ASCII text survives the title replacement. The enc
-                        // variable above is not used.
+                        // to characters and non-ASCII text survives the title replacement.
                         using (StreamReader reader = new StreamReader(targetfile, System.Text.Encoding.GetEncoding("ISO-8859-1"), true))
                         {
                                 string line;
@@ -656,8 +653,8 @@ namespace WhereAreMyAircraft
         }
 
         /// <summary>
-        /// With a connection, the flight plan is requested first and the export presumably
-        /// continues in the reply handler. Without one, the KML is exported and opened directly.
+        /// With a connection, the flight plan is requested first and the export continues
+        /// in the reply handler. Without one, the KML is exported and opened directly.
         /// </summary>
         private void buttonGoogleEarth_Click(object sender, EventArgs e)
         {

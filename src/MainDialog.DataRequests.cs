@@ -318,7 +318,7 @@ namespace WhereAreMyAircraft
                 simconnect.RegisterDataDefineStruct<moveStruct>(DEFINITIONS.MOVE_STRUCT);
 
                 // Each ATC string gets its own definition with one STRING256 field, so all three
-                // can share StringStruct as registered at lines 300 to 302.
+                // can share StringStruct as registered below.
                 simconnect.AddToDataDefinition(DEFINITIONS.FLIGHT_NUMBER, "ATC FLIGHT NUMBER", null, SIMCONNECT_DATATYPE.STRING256, 0.0f, SimConnect.SIMCONNECT_UNUSED);
                 simconnect.AddToDataDefinition(DEFINITIONS.ATC_ID, "ATC ID", null, SIMCONNECT_DATATYPE.STRING256, 0.0f, SimConnect.SIMCONNECT_UNUSED);
                 simconnect.AddToDataDefinition(DEFINITIONS.AIRLINE, "ATC AIRLINE", null, SIMCONNECT_DATATYPE.STRING256, 0.0f, SimConnect.SIMCONNECT_UNUSED);
@@ -350,7 +350,7 @@ namespace WhereAreMyAircraft
                 simconnect.RegisterDataDefineStruct<initObjectStruct>(DEFINITIONS.INIT_OBJECT);
 
                 // These registrations need only follow the AddToDataDefinition calls for the same
-                // definition IDs, which run above at lines 274 to 276.
+                // definition IDs, which run above.
                 simconnect.RegisterDataDefineStruct<StringStruct>(DEFINITIONS.FLIGHT_NUMBER);
                 simconnect.RegisterDataDefineStruct<StringStruct>(DEFINITIONS.ATC_ID);
                 simconnect.RegisterDataDefineStruct<StringStruct>(DEFINITIONS.AIRLINE);

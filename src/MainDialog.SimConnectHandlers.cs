@@ -74,7 +74,7 @@ namespace WhereAreMyAircraft {
             try {
                 // Only the removed-object event is handled here; every other add/remove event
                 // returns before any list is touched.
-                if (recEvent.uEventID != (uint)0x8) return;
+                if (recEvent.uEventID != (uint)EVENTS.OBJECT_REMOVED) return;
                 {
                     name = @"OBJECT_REMOVED";
                     // The loop breaks right after Remove, because changing the list and then

@@ -1485,7 +1485,7 @@ namespace WhereAreMyAircraft {
             // Same rule on load: the stored location is not applied to a minimized window.
             if (WindowState != FormWindowState.Minimized)
             {
-                Location = Properties.Settings.Default.WindowLocation;
+                Location = lastPoint;
             }
             CheckUserAccountName();
             // The hook is started before the handler is attached, so keys in between are not seen.

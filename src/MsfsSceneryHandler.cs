@@ -399,9 +399,7 @@ namespace WhereAreMyAircraft
 
         private void Simconnect_OnRecvFacilityData( SimConnect sender, SIMCONNECT_RECV_FACILITY_DATA data )
         {
-            // These ids are the DATA_REQUESTS ordinals (GET_RUNWAYS=2, GET_HELIPADS=3,
-            // GET_GATES=4). Reordering or inserting enum members breaks this dispatch.
-            if( data.UserRequestId == 2 ) // Process the runway data
+            if( data.UserRequestId == ( uint )DATA_REQUESTS.GET_RUNWAYS ) // Process the runway data
             {
                 // Type 0 is the airport-level record from "OPEN AIRPORT"; only the nested runway,
                 // helipad or parking records are stored.
@@ -427,7 +425,7 @@ namespace WhereAreMyAircraft
                     profile.gateinfo.AddRunway( r );
                 }
             }
-            else if( data.UserRequestId == 3 ) // Process the helipad data
+            else if( data.UserRequestId == ( uint )DATA_REQUESTS.GET_HELIPADS ) // Process the helipad data
             {
                 if( data.Type != 0 )
                 {
@@ -445,7 +443,7 @@ namespace WhereAreMyAircraft
                     profile.gateinfo.AddGate( g );
                 }
             }
-            else if( data.UserRequestId == 4 ) // Process the gate data
+            else if( data.UserRequestId == ( uint )DATA_REQUESTS.GET_GATES ) // Process the gate data
             {
 
                 if( data.Type != 0 )

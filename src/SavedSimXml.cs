@@ -79,7 +79,7 @@ namespace WhereAreMyAircraft
 						if(prop.GetAttribute("Name").Equals("ZVelBodyAxis"))
 							zVelocity = Double.Parse(prop.GetAttribute("Value").Trim(), Definitions.Instance.numberFormat);
 						if(prop.GetAttribute("Name").Equals("SimOnGround"))
-							onGround = onGround = Boolean.Parse(prop.GetAttribute("Value").Trim());
+							onGround = Boolean.Parse(prop.GetAttribute("Value").Trim());
 					}
 				}
 			}
